@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
-using AlbeRo.LumenX.Utilities;
 using AlbeRo.Logger;
 using System.Threading;
 using AlbeRo.LumenX.LinuxHardware;
 using AlbeRo.LumenX.LxEvents;
-using AlbeRo.Viper.DriverInterfaces;
 
 namespace AlbeRo.LumenX.Fpga
 {

@@ -1,0 +1,44 @@
+#!/usr/bin/env bash
+# Starts the stand-ins for the hosts this machine lacks, runs CMD among them, stops them and
+# returns CMD's exit code. Needs root (it writes /dev and mounts a private /sys/bus).
+#   FPGA kernel drivers: the /dev/fenbeno_* nodes are 4096-byte regular files (mmap works on them).
+#   IIO DAC/ADC drivers: CMD runs in its own mount namespace with a tmpfs on /sys/bus holding
+#     iio:device0 in_voltage0..3_raw (ADC readings) and iio:device1..4 out_voltage0_raw (DACs).
+#   FPGA application: stubs/fpga_app.py on 127.0.0.1:32000, knowing the FPGA names in
+#     FPGA_NAMES (default "fpga0").
+# Usage: stubs/standins.sh CMD...
+set -u
+here=$(cd "$(dirname "$0")" && pwd)
+work=$(mktemp -d)
+nodes=(/dev/fenbeno_dut_dma0 /dev/fenbeno_cache_dma0 /dev/fenbeno_mmap_gpio0 /dev/fenbeno_mmap_shiftchain0
+  /dev/fenbeno_mmap_fpgaversion0 /dev/fenbeno_mmap_crcengine0 /dev/fenbeno_mmap_distributer0
+  /dev/fenbeno_mmap_cache1 /dev/fenbeno_mmap_dut{1..8})
+pids=()
+
+stop() {
+  for p in "${pids[@]}"; do kill "$p" 2>/dev/null; wait "$p" 2>/dev/null; done
+  rm -f "${nodes[@]}"
+  rm -rf "$work"
+}
+trap stop EXIT
+
+for n in "${nodes[@]}"; do head -c 4096 /dev/zero > "$n"; done
+
+python3 "$here/fpga_app.py" 32000 "$work/fpga.ready" ${FPGA_NAMES:-fpga0} &
+pids+=($!)
+for _ in $(seq 50); do [ -e "$work/fpga.ready" ] && break; sleep 0.1; done
+[ -e "$work/fpga.ready" ] || { echo "standins: the FPGA application stand-in did not start" >&2; exit 1; }
+
+unshare -m bash -c '
+  set -e
+  mount -t tmpfs standins /sys/bus
+  d=/sys/bus/iio/devices
+  mkdir -p "$d/iio:device0" "$d/iio:device1" "$d/iio:device2" "$d/iio:device3" "$d/iio:device4"
+  echo 800 > "$d/iio:device0/in_voltage0_raw"
+  echo 120 > "$d/iio:device0/in_voltage1_raw"
+  echo 720 > "$d/iio:device0/in_voltage2_raw"
+  echo 60 > "$d/iio:device0/in_voltage3_raw"
+  for i in 1 2 3 4; do echo 0 > "$d/iio:device$i/out_voltage0_raw"; done
+  set +e
+  "$@"
+' standins "$@"
