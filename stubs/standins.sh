@@ -6,6 +6,9 @@
 #     iio:device0 in_voltage0..3_raw (ADC readings) and iio:device1..4 out_voltage0_raw (DACs).
 #   FPGA application: stubs/fpga_app.py on 127.0.0.1:32000, knowing the FPGA names in
 #     FPGA_NAMES (default "fpga0").
+#   TPMs: swtpm with fresh state, TPM 2.0 on 127.0.0.1:2321 (storage key at 0x81000001) and
+#     TPM 1.2 on 127.0.0.1:2421 (owned; owner and SRK secrets are the well-known 20 zero bytes).
+#     The tbs.dll stand-in (stubs/tbs) talks to the port in TBS_TPM_PORT (default 2321).
 # Usage: stubs/standins.sh CMD...
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
@@ -17,6 +20,7 @@ pids=()
 
 stop() {
   for p in "${pids[@]}"; do kill "$p" 2>/dev/null; wait "$p" 2>/dev/null; done
+  for f in "$work"/*.pid; do [ -e "$f" ] && kill "$(cat "$f")" 2>/dev/null; done
   rm -f "${nodes[@]}"
   rm -rf "$work"
 }
@@ -28,6 +32,21 @@ python3 "$here/fpga_app.py" 32000 "$work/fpga.ready" ${FPGA_NAMES:-fpga0} &
 pids+=($!)
 for _ in $(seq 50); do [ -e "$work/fpga.ready" ] && break; sleep 0.1; done
 [ -e "$work/fpga.ready" ] || { echo "standins: the FPGA application stand-in did not start" >&2; exit 1; }
+
+# start_tpm NAME PORT SETUP-FLAGS...: fresh state, then the TPM on PORT (control channel on PORT+1)
+start_tpm() {
+  local name=$1 port=$2 version=()
+  shift 2
+  [ "$1" = --tpm2 ] && version=(--tpm2)
+  mkdir -p "$work/$name"
+  swtpm_setup --tpmstate "$work/$name" --overwrite "$@" >"$work/$name.log" 2>&1 \
+    || { cat "$work/$name.log" >&2; echo "standins: swtpm_setup failed for $name" >&2; exit 1; }
+  swtpm socket "${version[@]}" --tpmstate dir="$work/$name" --flags startup-clear --daemon --pid file="$work/$name.pid" \
+    --server type=tcp,port="$port",bindaddr=127.0.0.1 --ctrl type=tcp,port=$((port + 1)),bindaddr=127.0.0.1 \
+    || { echo "standins: swtpm did not start for $name" >&2; exit 1; }
+}
+start_tpm tpm2 2321 --tpm2 --create-spk
+start_tpm tpm12 2421 --take-ownership --owner-well-known --srk-well-known
 
 unshare -m bash -c '
   set -e
