@@ -238,7 +238,7 @@ namespace DalreNix
             try
             {
 
-                VelneVik.EcKeyPairGeneration(ref dataCryptPublicBytes, ref dataCryptPrivateBytes, "prime256v1");
+                VelneVik.EcKeyPairGeneration(out dataCryptPublicBytes, out dataCryptPrivateBytes, "prime256v1");
 
                 if (!VelneVik.VerifyEcKeyPair(dataCryptPublicBytes, dataCryptPrivateBytes))
                 {
@@ -1058,7 +1058,7 @@ namespace DalreNix
                     {
                         throw new Exception("TargetCertificate2 missing from DSX file. Required for PSV Systems.");
                     }
-                    TpmHelper.GetEcPrivateKeyFromTpm(dsxObject.TargetCertificate2, ref privateKey);
+                    TpmHelper.GetEcPrivateKeyFromTpm(dsxObject.TargetCertificate2, out privateKey);
                 }
 
 
@@ -1198,7 +1198,7 @@ namespace DalreNix
 
 
             byte[] signature = null;
-            BCHelper.EncodeSignature(bigIntegers[0].ToByteArray(), bigIntegers[1].ToByteArray(), ref signature);
+            BCHelper.EncodeSignature(bigIntegers[0].ToByteArray(), bigIntegers[1].ToByteArray(), out signature);
 
 
 

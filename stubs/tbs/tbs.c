@@ -32,7 +32,16 @@
 typedef struct { uint32_t structVersion, tpmVersion, tpmInterfaceType, tpmImpRevision; } TPM_DEVICE_INFO;
 typedef struct { uint32_t version; uint32_t flags; } TBS_CONTEXT_PARAMS2;
 #define MAX_OBJECTS 16
-typedef struct { unsigned short port; int count; uint32_t objects[MAX_OBJECTS]; } context;
+#define MAX_CONTEXTS 64
+typedef struct { int used; unsigned short port; int count; uint32_t objects[MAX_OBJECTS]; } context;
+
+/* Handles are small numbers (a slot number plus one), as TBS's are, not pointers. */
+static context contexts[MAX_CONTEXTS];
+
+static context *find(uintptr_t handle)
+{
+    return handle >= 1 && handle <= MAX_CONTEXTS && contexts[handle - 1].used ? &contexts[handle - 1] : NULL;
+}
 
 static uint32_t be32(const uint8_t *p)
 {
@@ -107,14 +116,17 @@ static uint32_t transact(unsigned short port, const uint8_t *cmd, uint32_t cmd_l
     return TBS_SUCCESS;
 }
 
-uint32_t Tbsi_Context_Create(const TBS_CONTEXT_PARAMS2 *params, context **handle)
+uint32_t Tbsi_Context_Create(const TBS_CONTEXT_PARAMS2 *params, uintptr_t *handle)
 {
+    uintptr_t i;
     if (handle == NULL) return TBS_E_INVALID_OUTPUT_POINTER;
     if (params == NULL || (params->version != 1 && params->version != 2)) return TBS_E_INVALID_CONTEXT_PARAM;
-    *handle = malloc(sizeof(context));
-    if (*handle == NULL) return TBS_E_INTERNAL_ERROR;
-    (*handle)->port = tpm_port();
-    (*handle)->count = 0;
+    for (i = 0; i < MAX_CONTEXTS && contexts[i].used; i++) {}
+    if (i == MAX_CONTEXTS) return TBS_E_INTERNAL_ERROR;
+    contexts[i].used = 1;
+    contexts[i].port = tpm_port();
+    contexts[i].count = 0;
+    *handle = i + 1;
     return TBS_SUCCESS;
 }
 
@@ -138,18 +150,20 @@ static void track(context *c, const uint8_t *cmd, const uint8_t *result)
             if (c->objects[i] == be32(cmd + 10)) c->objects[i] = c->objects[--c->count];
 }
 
-uint32_t Tbsip_Context_Close(context *handle)
+uint32_t Tbsip_Context_Close(uintptr_t hcontext)
 {
+    context *handle = find(hcontext);
     if (handle == NULL) return TBS_E_INVALID_CONTEXT;
     while (handle->count > 0) flush(handle, handle->objects[--handle->count]);
-    free(handle);
+    handle->used = 0;
     return TBS_SUCCESS;
 }
 
-uint32_t Tbsip_Submit_Command(context *handle, uint32_t locality, uint32_t priority, const uint8_t *cmd, int32_t cmd_len,
+uint32_t Tbsip_Submit_Command(uintptr_t hcontext, uint32_t locality, uint32_t priority, const uint8_t *cmd, int32_t cmd_len,
                               uint8_t *result, int32_t *result_len)
 {
     uint32_t len, rc;
+    context *handle = find(hcontext);
     (void)locality;
     (void)priority;
     if (handle == NULL) return TBS_E_INVALID_CONTEXT;
