@@ -7,7 +7,8 @@
 #   FPGA application: stubs/fpga_app.py on 127.0.0.1:32000, knowing the FPGA names in
 #     FPGA_NAMES (default "fpga0").
 #   TPMs: swtpm with fresh state, TPM 2.0 on 127.0.0.1:2321 (storage key at 0x81000001) and
-#     TPM 1.2 on 127.0.0.1:2421 (owned; owner and SRK secrets are the well-known 20 zero bytes).
+#     TPM 1.2 on 127.0.0.1:2421, owned by stubs/tpm12_owner.py with the well-known secret (20 zero
+#     bytes) as owner and SRK secret.
 #     The tbs.dll stand-in (stubs/tbs) talks to the port in TBS_TPM_PORT (default 2321).
 # Usage: stubs/standins.sh CMD...
 set -u
@@ -46,7 +47,8 @@ start_tpm() {
     || { echo "standins: swtpm did not start for $name" >&2; exit 1; }
 }
 start_tpm tpm2 2321 --tpm2 --create-spk
-start_tpm tpm12 2421 --take-ownership --owner-well-known --srk-well-known
+start_tpm tpm12 2421 --createek
+python3 "$here/tpm12_owner.py" 2421 || exit 1
 
 unshare -m bash -c '
   set -e

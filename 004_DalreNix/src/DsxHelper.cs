@@ -573,7 +573,7 @@ namespace DalreNix
                             Array.Copy(inputBytes, temp, dsxObject.SignaturePublicKey, 0, size);
 
 
-                            if (!VelneVik.VerifySignature(dsxObject.SignaturePublicKey, dsxObject.FileSignature, inputBytes))
+                            if (!VelneVik.VerifySignature(dsxObject.SignaturePublicKey, dsxObject.FileSignature, inputBytes.Take(inputBytes.Length - dsxObject.FileSignature.Length).ToArray()))
                             {
                                 throw new Exception("FailedDsxSignatureVerification: Infile signature check failed");
                             }
@@ -1090,7 +1090,7 @@ namespace DalreNix
                 outBytes = VelneVik.DecryptBytes(kdf2Secret, dsxObject.VerificationGuid, guid.Length);
 
 
-                if (!Arrays.AreEqual(hashOfData, dsxObject.DataHash))
+                if (!Arrays.AreEqual(outBytes, guid))
                 {
                     throw new Exception("FailedGuidHashCheck: GUID HASH check failed (Canary).");
                 }
@@ -1187,13 +1187,16 @@ namespace DalreNix
 
             ECDsaSigner signer = new ECDsaSigner();
             signer.Init(true, new ParametersWithRandom(privateKeyEC, new Org.BouncyCastle.Security.SecureRandom()));
-            BigInteger[] bigIntegers = signer.GenerateSignature(dataBytes);
+            // ECDSA with SHA-256 (the file's SignatureOid): the signature covers the whole data,
+            // not only as many leading bytes as the curve order has bits.
+            byte[] dataHash = new SHA256Managed().ComputeHash(dataBytes);
+            BigInteger[] bigIntegers = signer.GenerateSignature(dataHash);
 
 
             ECPublicKeyParameters publicKeyEC = VelneVik.GetEcPublicKeyParameters(publicBytes, SecObjectIdentifiers.SecP256r1, "ECDH");
 
             signer.Init(false, publicKeyEC);
-            bool verify = signer.VerifySignature(dataBytes, bigIntegers[0], bigIntegers[1]);
+            bool verify = signer.VerifySignature(dataHash, bigIntegers[0], bigIntegers[1]);
 
 
 

@@ -725,8 +725,8 @@ namespace DalreNix {
             }
 
 
-            // The copied range runs from the recorded header position up to the signature content.
-            inputLength = valueIndex - headerLength;
+            // The TBSCertificate runs from its recorded header position to the end of its content.
+            inputLength = GetAsn1Length(certificate, headerLength + 1, out long tbsValueIndex) + tbsValueIndex - headerLength;
             if (inputLength >= certificate.Length) {
                 throw new Exception("Certificate parsing for signature failed");
             }

@@ -305,7 +305,7 @@ namespace DalreNix
             ECDsaSigner verifier = new ECDsaSigner();
             verifier.Init(false, ecSigPublicKeyParameters);
 
-            return verifier.VerifySignature(dsxFileBytes, rBigInt, sBigInt);
+            return verifier.VerifySignature(new SHA256Managed().ComputeHash(dsxFileBytes), rBigInt, sBigInt);
         }
 
         public static byte[] GetObfuscatedGuid()
