@@ -10,6 +10,9 @@
 #     TPM 1.2 on 127.0.0.1:2421, owned by stubs/tpm12_owner.py with the well-known secret (20 zero
 #     bytes) as owner and SRK secret.
 #     The tbs.dll stand-in (stubs/tbs) talks to the port in TBS_TPM_PORT (default 2321).
+#   Windows certificate stores: Windows finds the machine store "MY" whatever the case of its
+#     name; Mono keeps each store as a folder under /usr/share/.mono/certs named as given, so
+#     "MY" is linked to "My" while CMD runs.
 # Usage: stubs/standins.sh CMD...
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
@@ -18,16 +21,21 @@ nodes=(/dev/fenbeno_dut_dma0 /dev/fenbeno_cache_dma0 /dev/fenbeno_mmap_gpio0 /de
   /dev/fenbeno_mmap_fpgaversion0 /dev/fenbeno_mmap_crcengine0 /dev/fenbeno_mmap_distributer0
   /dev/fenbeno_mmap_cache1 /dev/fenbeno_mmap_dut{1..8})
 pids=()
+certs=/usr/share/.mono/certs
+my_link=
 
 stop() {
   for p in "${pids[@]}"; do kill "$p" 2>/dev/null; wait "$p" 2>/dev/null; done
   for f in "$work"/*.pid; do [ -e "$f" ] && kill "$(cat "$f")" 2>/dev/null; done
   rm -f "${nodes[@]}"
+  [ -n "$my_link" ] && rm -f "$certs/MY"
   rm -rf "$work"
 }
 trap stop EXIT
 
 for n in "${nodes[@]}"; do head -c 4096 /dev/zero > "$n"; done
+mkdir -p "$certs/My"
+[ -e "$certs/MY" ] || { ln -s My "$certs/MY" && my_link=1; }
 
 python3 "$here/fpga_app.py" 32000 "$work/fpga.ready" ${FPGA_NAMES:-fpga0} &
 pids+=($!)

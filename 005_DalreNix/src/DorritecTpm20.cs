@@ -659,7 +659,7 @@ namespace DalreNix
             if (cmd == TpmCc.ReadPublic)
             {
                 uint handle = (uint)(((inBuf[10] << 24) | (inBuf[11] << 16) | (inBuf[12] << 8) | inBuf[13]));
-                Int32 persistentHandle = (Int32)TpmHandle.Persistent (1).handle;
+                uint persistentHandle = TpmHandle.Persistent (1).handle;
                 // Skips logging the frequent ReadPublic of the storage key.
                 if (handle == persistentHandle)
                 {

@@ -984,7 +984,7 @@ namespace DalreNix
 
             try
             {
-                HpaFindCert.VerifyCertInStore(certLabel, out myTpmCertificate2);
+                if (!HpaFindCert.VerifyCertInStore(certLabel, out myTpmCertificate2)) throw new Exception(certLabel + " not found");
             }
             catch (Exception ex)
             {

@@ -133,6 +133,9 @@ namespace Tpm2Lib
         /// <summary>The object's name, as the TPM returned it when the object was loaded.</summary>
         public byte[] Name { get; internal set; } = new byte[0];
 
+        /// <summary>The password its commands carry (empty unless the object has one).</summary>
+        internal byte[] Auth { get; set; } = new byte[0];
+
         public TpmHandle(uint h) { handle = h; }
         public TpmHandle(Ht type, uint offset) { handle = (uint)type << 24 | offset; }
 

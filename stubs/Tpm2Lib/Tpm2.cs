@@ -1,5 +1,7 @@
 // Part of the Tpm2Lib stand-in (see TbsDevice.cs): the TPM 2.0 commands the callers send.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Tpm2Lib
 {
@@ -25,10 +27,22 @@ namespace Tpm2Lib
 
         public TpmBehavior _Behavior { get; } = new TpmBehavior();
 
+        /// <summary>The passwords of the objects created in this process, by object name.</summary>
+        private static readonly Dictionary<string, byte[]> CreatedAuth = new Dictionary<string, byte[]>();
+
+        /// <summary>An object's name: its name algorithm and the hash of its public area.</summary>
+        private static byte[] NameOf(TpmPublic pub)
+        {
+            byte[] alg = { (byte)((ushort)pub.nameAlg >> 8), (byte)pub.nameAlg };
+            return alg.Concat(TpmHash.FromData(pub.nameAlg, pub.GetTpmRepresentation()).HashData).ToArray();
+        }
+
+        /// <param name="behavior">Kept in _Behavior.Passthrough only: strict authorization starts off
+        /// whatever is passed here, as the callers expect (they switch _Behavior.Strict on and off
+        /// around the commands that must carry tpm[Auth.Pw]).</param>
         public Tpm2(TbsDevice device, Behavior behavior = Behavior.Default)
         {
             _device = device;
-            _Behavior.Strict = behavior.HasFlag(Behavior.Strict);
             _Behavior.Passthrough = behavior.HasFlag(Behavior.Passthrough);
         }
 
@@ -42,7 +56,7 @@ namespace Tpm2Lib
         /// Sends one command. Returns the response handles and a reader at the response parameters,
         /// or null when the TPM answered the expected error.
         /// </summary>
-        private TpmBuffer Run(TpmCc cc, uint[] handles, int authHandles, Action<TpmBuffer> parameters, int responseHandles, out uint[] outHandles)
+        private TpmBuffer Run(TpmCc cc, TpmHandle[] handles, int authHandles, Action<TpmBuffer> parameters, int responseHandles, out uint[] outHandles)
         {
             bool session = authHandles > 0 && (!_Behavior.Strict || _passwordNext);
             TpmRc? expected = _expected;
@@ -53,16 +67,16 @@ namespace Tpm2Lib
             cmd.U16(session ? Sessions : NoSessions);
             cmd.U32(0);
             cmd.U32((uint)cc);
-            foreach (uint h in handles) cmd.U32(h);
+            foreach (TpmHandle h in handles) cmd.U32(h.handle);
             if (session)
             {
-                cmd.U32((uint)(9 * authHandles));
+                cmd.U32((uint)handles.Take(authHandles).Sum(h => 9 + h.Auth.Length));
                 for (int i = 0; i < authHandles; i++)
                 {
                     cmd.U32((uint)TpmRh.Pw);
-                    cmd.B2(null);     // nonce
-                    cmd.U8(0);        // session attributes
-                    cmd.B2(null);     // the empty password
+                    cmd.B2(null);               // nonce
+                    cmd.U8(0);                  // session attributes
+                    cmd.B2(handles[i].Auth);    // the password
                 }
             }
             parameters?.Invoke(cmd);
@@ -94,12 +108,12 @@ namespace Tpm2Lib
             return resp;
         }
 
-        private TpmBuffer Run(TpmCc cc, uint[] handles, int authHandles, Action<TpmBuffer> parameters)
+        private TpmBuffer Run(TpmCc cc, TpmHandle[] handles, int authHandles, Action<TpmBuffer> parameters)
             => Run(cc, handles, authHandles, parameters, 0, out _);
 
         public TpmPublic ReadPublic(TpmHandle objectHandle, out byte[] name, out byte[] qualifiedName)
         {
-            var r = Run(TpmCc.ReadPublic, new[] { objectHandle.handle }, 0, null);
+            var r = Run(TpmCc.ReadPublic, new[] { objectHandle }, 0, null);
             name = qualifiedName = null;
             if (r == null) return null;
             var pub = new Tpm2bPublic();
@@ -112,7 +126,7 @@ namespace Tpm2Lib
         public TpmPrivate Create(TpmHandle parentHandle, SensitiveCreate inSensitive, TpmPublic inPublic, byte[] outsideInfo, PcrSelection[] creationPCR,
             out TpmPublic outPublic, out CreationData creationData, out byte[] creationHash, out TkCreation creationTicket)
         {
-            var r = Run(TpmCc.Create, new[] { parentHandle.handle }, 1, b =>
+            var r = Run(TpmCc.Create, new[] { parentHandle }, 1, b =>
             {
                 b.Sized(inSensitive);
                 b.Sized(inPublic);
@@ -132,6 +146,9 @@ namespace Tpm2Lib
             var pub = new Tpm2bPublic();
             pub.FromTpm(r);
             outPublic = pub.publicArea;
+            if (inSensitive.userAuth.Length > 0)
+                lock (CreatedAuth)
+                    CreatedAuth[BitConverter.ToString(NameOf(outPublic))] = inSensitive.userAuth;
             creationData = new CreationData { Data = r.R2B() };
             creationHash = r.R2B();
             r.RU16();
@@ -139,28 +156,35 @@ namespace Tpm2Lib
             return priv;
         }
 
+        /// <summary>
+        /// The loaded object's handle. It carries the object's password when this process created
+        /// the object with one, so that commands on it are authorized automatically.
+        /// </summary>
         private TpmHandle LoadedHandle(TpmBuffer r, uint[] handles)
         {
             if (r == null) return null;
-            return new TpmHandle(handles[0]) { Name = r.R2B() };
+            var loaded = new TpmHandle(handles[0]) { Name = r.R2B() };
+            lock (CreatedAuth)
+                loaded.Auth = CreatedAuth.TryGetValue(BitConverter.ToString(loaded.Name), out byte[] auth) ? auth : new byte[0];
+            return loaded;
         }
 
         public TpmHandle Load(TpmHandle parentHandle, TpmPrivate inPrivate, TpmPublic inPublic)
         {
-            var r = Run(TpmCc.Load, new[] { parentHandle.handle }, 1, b => { inPrivate.ToTpm(b); b.Sized(inPublic); }, 1, out uint[] h);
+            var r = Run(TpmCc.Load, new[] { parentHandle }, 1, b => { inPrivate.ToTpm(b); b.Sized(inPublic); }, 1, out uint[] h);
             return LoadedHandle(r, h);
         }
 
         /// <param name="inPrivate">The TPMT_SENSITIVE of the key, or null to load its public part only.</param>
         public TpmHandle LoadExternal(byte[] inPrivate, TpmPublic inPublic, TpmHandle hierarchy)
         {
-            var r = Run(TpmCc.LoadExternal, new uint[0], 0, b => { b.B2(inPrivate); b.Sized(inPublic); b.U32(hierarchy.handle); }, 1, out uint[] h);
+            var r = Run(TpmCc.LoadExternal, new TpmHandle[0], 0, b => { b.B2(inPrivate); b.Sized(inPublic); b.U32(hierarchy.handle); }, 1, out uint[] h);
             return LoadedHandle(r, h);
         }
 
         public ISignatureUnion Sign(TpmHandle keyHandle, byte[] digest, ISigSchemeUnion inScheme, TkHashcheck validation)
         {
-            var r = Run(TpmCc.Sign, new[] { keyHandle.handle }, 1, b =>
+            var r = Run(TpmCc.Sign, new[] { keyHandle }, 1, b =>
             {
                 b.B2(digest);
                 ((TpmStructure)inScheme).ToTpm(b);
@@ -183,7 +207,7 @@ namespace Tpm2Lib
 
         public void VerifySignature(TpmHandle keyHandle, byte[] digest, ISignatureUnion signature)
         {
-            Run(TpmCc.VerifySignature, new[] { keyHandle.handle }, 0, b =>
+            Run(TpmCc.VerifySignature, new[] { keyHandle }, 0, b =>
             {
                 b.B2(digest);
                 b.U16((ushort)TpmAlgId.Ecdsa);
@@ -193,12 +217,12 @@ namespace Tpm2Lib
 
         public void FlushContext(TpmHandle flushHandle)
         {
-            Run(TpmCc.FlushContext, new uint[0], 0, b => b.U32(flushHandle.handle));
+            Run(TpmCc.FlushContext, new TpmHandle[0], 0, b => b.U32(flushHandle.handle));
         }
 
         private byte[] Rsa(TpmCc cc, TpmHandle keyHandle, int authHandles, byte[] data, IAsymSchemeUnion scheme, byte[] label)
         {
-            var r = Run(cc, new[] { keyHandle.handle }, authHandles, b =>
+            var r = Run(cc, new[] { keyHandle }, authHandles, b =>
             {
                 b.B2(data);
                 ((TpmStructure)scheme).ToTpm(b);
@@ -221,7 +245,7 @@ namespace Tpm2Lib
             int have = 0;
             while (have < bytesRequested)
             {
-                var r = Run(TpmCc.GetRandom, new uint[0], 0, b => b.U16((ushort)(bytesRequested - have)));
+                var r = Run(TpmCc.GetRandom, new TpmHandle[0], 0, b => b.U16((ushort)(bytesRequested - have)));
                 if (r == null) return null;
                 byte[] part = r.R2B();
                 if (part.Length == 0) throw new Exception("TPM returned no random bytes");
@@ -231,6 +255,6 @@ namespace Tpm2Lib
             return result;
         }
 
-        public byte[] Unseal(TpmHandle itemHandle) => Run(TpmCc.Unseal, new[] { itemHandle.handle }, 1, null)?.R2B();
+        public byte[] Unseal(TpmHandle itemHandle) => Run(TpmCc.Unseal, new[] { itemHandle }, 1, null)?.R2B();
     }
 }
