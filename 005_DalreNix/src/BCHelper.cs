@@ -220,9 +220,10 @@ namespace DalreNix {
         public static bool SignDelayedCsr(Pkcs10CertificationRequestDelaySigned csr, byte[] signatureR, byte[] signatureS) {
             bool signSuccess = false;
             try {
-                // PositiveOnly is applied so each INTEGER reads as non-negative once encoded.
-                signatureR = VelneVik.PositiveOnly(signatureR);
-                signatureS = VelneVik.PositiveOnly(signatureS);
+                // Each value is re-encoded as a minimal non-negative INTEGER: a leading 0x00 only where
+                // the top bit is set, and none left over from a fixed-width r or s.
+                signatureR = new BigInteger(1, signatureR).ToByteArray();
+                signatureS = new BigInteger(1, signatureS).ToByteArray();
 
                 // Six header bytes: the SEQUENCE tag and length, then a tag and length for each
                 // INTEGER. Each length is written as one byte, so this layout holds only while

@@ -356,11 +356,10 @@ namespace DalreNix
             ECPrivateKeyParameters priv = (ECPrivateKeyParameters) asymmetricCipherKeyPair.Private;
             ECPoint pub = ((ECPublicKeyParameters) asymmetricCipherKeyPair.Public).Q;
 
-            BigInteger xInt = pub.XCoord.ToBigInteger();
-            BigInteger yInt = pub.YCoord.ToBigInteger();
-
-            byte[] xBytes = xInt.ToByteArray();
-            byte[] yBytes = yInt.ToByteArray();
+            // Coordinates at the curve's full width: a coordinate with leading zero bytes would
+            // otherwise come out short, and GetPublicKey would cut both to the wrong size.
+            byte[] xBytes = pub.XCoord.GetEncoded();
+            byte[] yBytes = pub.YCoord.GetEncoded();
 
             publicKeyBytes = GetPublicKey(xBytes, yBytes);
             privateKeyBytes = priv.D.ToByteArray();

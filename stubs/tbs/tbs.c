@@ -32,7 +32,7 @@
 typedef struct { uint32_t structVersion, tpmVersion, tpmInterfaceType, tpmImpRevision; } TPM_DEVICE_INFO;
 typedef struct { uint32_t version; uint32_t flags; } TBS_CONTEXT_PARAMS2;
 #define MAX_OBJECTS 16
-#define MAX_CONTEXTS 64
+#define MAX_CONTEXTS 4096
 typedef struct { int used; unsigned short port; int count; uint32_t objects[MAX_OBJECTS]; } context;
 
 /* Handles are small numbers (a slot number plus one), as TBS's are, not pointers. */
