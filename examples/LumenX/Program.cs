@@ -15,8 +15,9 @@ var ic = InterposerControl.Instance;
 ic.SetDefaults();
 ic.ChangeLed(1, InterposerControl.Led.Green, true);
 ic.SetVccSupplyVoltage(1, 3.3f);
+Console.WriteLine($"Socket 1: green LED {ic.ReadLed(1, InterposerControl.Led.Green)}, VCC 3.3 V -> quad DAC word {File.ReadAllText(InterposerControl.GetQuadDacName())}, VCC raw DAC code {File.ReadAllText(InterposerControl.GetVccRawDacName())}");
 ic.SetVccOCLimit(500);
-Console.WriteLine($"Socket 1: green LED {ic.ReadLed(1, InterposerControl.Led.Green)}, VCC 3.3 V -> quad DAC word {File.ReadAllText(InterposerControl.GetQuadDacName())} (OC limit {ic.CurrentVccOC_Threshold} mA), VCC raw DAC code {File.ReadAllText(InterposerControl.GetVccRawDacName())}");
+Console.WriteLine($"VCC over-current limit {ic.CurrentVccOC_Threshold} mA -> quad DAC word {File.ReadAllText(InterposerControl.GetQuadDacName())}");
 
 InterposerControl.InterposerControlHardware.UpdateChain();
 var state = ic.GetDutHwState(1);
