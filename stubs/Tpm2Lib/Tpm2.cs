@@ -9,7 +9,6 @@ namespace Tpm2Lib
     {
         /// <summary>When set, only commands sent through tpm[Auth.Pw] carry an authorization session.</summary>
         public bool Strict;
-        public bool Passthrough;
     }
 
     /// <summary>
@@ -37,13 +36,12 @@ namespace Tpm2Lib
             return alg.Concat(TpmHash.FromData(pub.nameAlg, pub.GetTpmRepresentation()).HashData).ToArray();
         }
 
-        /// <param name="behavior">Kept in _Behavior.Passthrough only: strict authorization starts off
-        /// whatever is passed here, as the callers expect (they switch _Behavior.Strict on and off
-        /// around the commands that must carry tpm[Auth.Pw]).</param>
+        /// <param name="behavior">Not used: strict authorization starts off whatever is passed here,
+        /// as the callers expect (they switch _Behavior.Strict on and off around the commands that
+        /// must carry tpm[Auth.Pw]).</param>
         public Tpm2(TbsDevice device, Behavior behavior = Behavior.Default)
         {
             _device = device;
-            _Behavior.Passthrough = behavior.HasFlag(Behavior.Passthrough);
         }
 
         public Tpm2 this[Auth auth] { get { _passwordNext = true; return this; } }

@@ -123,7 +123,7 @@ namespace Security.Tests.DalreNix
             Assert.Equal(BigInteger.ValueOf(0x42), cert.SerialNumber);
             Assert.Equal(new DateTime(2031, 1, 1, 0, 0, 0, DateTimeKind.Utc), cert.NotAfter.ToUniversalTime());
             Assert.Equal(device.Public, cert.CertificateStructure.SubjectPublicKeyInfo.PublicKeyData.GetBytes());
-            Assert.Equal("device42@example.com", ((GeneralName)GeneralNames.GetInstance(cert.GetExtensionValue(X509Extensions.SubjectAlternativeName).GetOctets() is byte[] b ? Asn1Object.FromByteArray(b) : null).GetNames()[0]).Name.ToString());
+            Assert.Equal("device42@example.com", GeneralNames.GetInstance(Asn1Object.FromByteArray(cert.GetExtensionValue(X509Extensions.SubjectAlternativeName).GetOctets())).GetNames()[0].Name.ToString());
             Assert.NotNull(cert.GetKeyUsage());                                 // kept from the template
 
             // Empty arguments keep the template's values

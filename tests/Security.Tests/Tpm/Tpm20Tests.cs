@@ -27,11 +27,13 @@ namespace Security.Tests.Tpm
             Assert.True(BCHelper.VerifySignature(x, y, data, r, s, out _));
 
             DorritecTpm20.GetPublicKeyFromBlob(pub, out byte[] x2, out byte[] y2);
-            Assert.Equal((x, y), (x2, y2), new BytePairs());
+            Assert.Equal(x, x2);
+            Assert.Equal(y, y2);
             DorritecTpm20.TpmCreateEccKeypair(out byte[] otherX, out _);
             DorritecTpm20.SetTpmPublicPrivateBlobs(pub, priv);              // back to the first key
             DorritecTpm20.GetPublicKey(new byte[0], out x2, out y2);
-            Assert.Equal((x, y), (x2, y2), new BytePairs());
+            Assert.Equal(x, x2);
+            Assert.Equal(y, y2);
             DorritecTpm20.SignHash(SHA256.Create().ComputeHash(data), out r, out s);
             Assert.True(BCHelper.VerifySignature(x, y, data, r, s, out _));
             Assert.NotEqual(x, otherX);
@@ -171,12 +173,6 @@ namespace Security.Tests.Tpm
             }
             finally { File.Delete(file); }
             Assert.Throws<Exception>(() => TpmHelper.GetUserPin(file));
-        }
-
-        private class BytePairs : System.Collections.Generic.IEqualityComparer<(byte[], byte[])>
-        {
-            public bool Equals((byte[], byte[]) a, (byte[], byte[]) b) => a.Item1.SequenceEqual(b.Item1) && a.Item2.SequenceEqual(b.Item2);
-            public int GetHashCode((byte[], byte[]) p) => 0;
         }
     }
 }
