@@ -614,8 +614,8 @@ namespace AlbeRo.LumenX.Fpga
             
 
             // This wait and the one below have no timeout, so the call blocks until the hardware
-            // changes state. Both poll socket 1's flag.
-            while (false ==CheckOC_VCC(1))
+            // changes state.
+            while (false ==CheckOC_VCC(dutNum))
             {
                 _logger.Debug("VCC OC == false, bad test setup....please force OC to latch first, then we'll proceed");
                 Thread.Sleep(1000);
@@ -633,7 +633,7 @@ namespace AlbeRo.LumenX.Fpga
 
             // Each pass pulses the reset for at least 1 ms. The measured time therefore includes
             // those pulses.
-            while (true == CheckOC_VCC(1))
+            while (true == CheckOC_VCC(dutNum))
             {
 
                 ResetVCCPGState();
@@ -808,7 +808,7 @@ namespace AlbeRo.LumenX.Fpga
             SetVioSupplyVoltage(dutNum, DAC_VIO_minVoltage, 0.6f);
             SetVadjSupplyVoltage(DAC_VIO_minVoltage);
 
-            SetVccSupply(dutNum, true);
+            SetVioSupply(dutNum, true);
             Thread.Sleep(50);
 
             //Reset the PG state
@@ -851,8 +851,8 @@ namespace AlbeRo.LumenX.Fpga
 
         /// <summary>
         /// The rail is selected for readback first, so the two ADC readings at the end belong to
-        /// this socket. The VPP enable is reported inverted because its bit is active low. The
-        /// adapter-power enable is reported as the raw bit.
+        /// this socket. The VPP and adapter-power enables are reported inverted because their bits
+        /// are active low.
         /// </summary>
         public HwDutState GetDutHwState(int dutNum)
         {
@@ -870,7 +870,7 @@ namespace AlbeRo.LumenX.Fpga
                 VioPowerOk = ReadShiftChain(DUT_VIO_POK_GROUP_OFFSET + getDutOffset(dutNum)),
                 VppEnable = ReadShiftChain(DUT_VPP_ENABLE_GROUP_OFFSET + getDutOffset(dutNum)) == false,
                 VppPowerOk = ReadShiftChain(DUT_VPP_POK_GROUP_OFFSET + getDutOffset(dutNum)),
-                AdapterPowerEnable = ReadShiftChain(DUT_ADP_PWR_ENABLE_GROUP_OFFSET + getDutOffset(dutNum)),
+                AdapterPowerEnable = ReadShiftChain(DUT_ADP_PWR_ENABLE_GROUP_OFFSET + getDutOffset(dutNum)) == false,
                 AdapterPowerOk = ReadShiftChain(DUT_ADP_PWR_POK_GROUP_OFFSET + getDutOffset(dutNum)),
                 ShiftEnable = ReadShiftChain(DUT_SHIFT_ENABLE),
                 VccRefH = ReadShiftChain(DUT_VCCREFH_GROUP_OFFSET + getDutOffset(dutNum)),
@@ -1295,7 +1295,6 @@ namespace AlbeRo.LumenX.Fpga
                 }
 
                 //Start to the max / min voltage range
-                numSteps = ((int)(DAC_VIO_maxVoltage * 1000) - (int)(startingVoltage * 1000)) / dacSteps_mV;
                 double localVolVIOh = startingVoltage;
                 for (int i = 0; i < numSteps; i++)
                 {
@@ -1451,13 +1450,13 @@ namespace AlbeRo.LumenX.Fpga
 
         private byte ReadShiftChainByte(int offset)
         {
-            int index = offset;
+            if (!InvertShiftChainBits) return _shiftChain.GetShiftChainByte(offset + ShiftChainOffset);
 
-            // For byte reads the mirror is applied to the group's first bit only. The hardware
-            // layer decides which byte that index selects.
-            if (InvertShiftChainBits) index = InterposerTotalShiftChainLength - offset - 1;
-
-            return _shiftChain.GetShiftChainByte(index + ShiftChainOffset);
+            // On a reversed chain each bit is mirrored on its own, as WriteShiftChain does.
+            byte value = 0;
+            for (int b = 0; b < 8; ++b)
+                if (ReadShiftChain(offset + b)) value |= (byte)(1 << b);
+            return value;
         }
 
         /*----------------------------ADC/DAC Control----------------------------*/

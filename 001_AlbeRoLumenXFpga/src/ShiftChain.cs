@@ -221,9 +221,7 @@ namespace AlbeRo.LumenX.Fpga
         /// </summary>
         public void Print()
         {
-            // Always prints the first 120 bits. A chain shorter than 15 bytes throws here, and the
-            // bits after 120 in a longer chain are never printed.
-            for (int i = 0; i < 120; ++i)
+            for (int i = 0; i < _shiftChainBytes.Length * 8; ++i)
             {
                 if (this.GetShiftChainValue(i))
                 {

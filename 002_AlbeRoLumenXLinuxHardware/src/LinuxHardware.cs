@@ -59,7 +59,7 @@ namespace AlbeRo.LumenX.LinuxHardware
 			_mmapPtr = Syscall.mmap(IntPtr.Zero, (ulong)_memSize, MmapProts.PROT_READ | MmapProts.PROT_WRITE,
 				MmapFlags.MAP_SHARED, _fileDescriptor, 0);
 
-			if (_mmapPtr == IntPtr.Zero)
+			if (_mmapPtr == Syscall.MAP_FAILED)
 			{
 				throw new ArgumentException($"Unable to mmap file:{_driverFile}", nameof(driverFile));
 			}

@@ -74,6 +74,11 @@ namespace Security.Tests.LumenX
             Assert.True(_ic.ResetOC_VIO(1));
             _ic.SetVioSupply(1, false);
             Assert.False(Bit(48 + 5));
+            SetBit(104 + 5, false);                                     // VIO over-current: the reset cycles VIO, not VCC
+            _ic.SetVccSupply(1, false);
+            using (Board.Background(() => { if (Bit(48 + 5)) SetBit(104 + 5, true); }))
+                Assert.True(_ic.ResetOC_VIO(1));
+            Assert.False(Bit(40 + 5));
 
             SetBit(128, true);
             SetBit(129, true);
@@ -83,7 +88,7 @@ namespace Security.Tests.LumenX
             var state = _ic.GetDutHwState(2);
             Assert.True(state.RedLed);
             Assert.True(state.AdapterPowerOk);
-            Assert.False(state.AdapterPowerEnable);
+            Assert.True(state.AdapterPowerEnable);
             Assert.False(state.VppEnable);
             Assert.Equal(3200f, state.VccVoltage);
             Assert.True(Bit(37) && !Bit(38) && !Bit(39));              // readback mux on socket 2's bit (1)
@@ -119,6 +124,16 @@ namespace Security.Tests.LumenX
             _ic.InvertShiftChainBits = true;
             _ic.ChangeLed(6, InterposerControl.Led.Green, true);         // logical bit 0
             Assert.True(Bit(167));
+            Assert.True(_ic.ReadLed(6, InterposerControl.Led.Green));
+            Assert.False(_ic.ReadLed(1, InterposerControl.Led.Green));
+            SetBit(167 - 129, true);
+            SetBit(167 - 135, true);
+            Assert.Equal(0x41, _ic.ReadJ10ShiftChainInputs());
+            var stdout = Console.Out;
+            var printed = new System.IO.StringWriter();
+            Console.SetOut(printed);
+            try { Board.Chain.Print(); } finally { Console.SetOut(stdout); }
+            Assert.Equal(new string('0', 32) + "10000010" + new string('0', 127) + "1", printed.ToString().Trim());
             _ic.InvertShiftChainBits = false;
             Board.Chain.Clear();
 
@@ -203,6 +218,15 @@ namespace Security.Tests.LumenX
             Assert.Throws<Exception>(() => _ic.detectDutVccThreshold(1, 2.0f, InterposerControl.voltageDirection.LowtoHigh, InterposerControl.VoltageThreshold.High, 100));
             SetBit(136 + 5, false);
             Assert.Equal(-1, _ic.detectDutVioThreshold(1, 1.0f, InterposerControl.voltageDirection.LowtoHigh, InterposerControl.VoltageThreshold.Low, 500, 1));
+            // VIO High searched going down: REFH of socket 1 reads low below 2.35 V (code > 1646).
+            _ic.SetVioSupplyVoltage(1, 3.0f);
+            SetBit(152 + 5, true);
+            using (Board.Background(() =>
+            {
+                uint word = Board.ReadIio(Board.QuadDac);
+                if ((word >> 17 & 3) == 2 && (word & 0xFFF) > 1646) SetBit(152 + 5, false);
+            }))
+                Assert.InRange(_ic.detectDutVioThreshold(1, 3.0f, InterposerControl.voltageDirection.HightoLow, InterposerControl.VoltageThreshold.High, 50, 5), 2.29, 2.36);
             Assert.Equal(0.0, _ic.detectDutThresholds(new[] { true, false, false, false, false, false, false, false }, InterposerControl.VoltageThreshold.Low, 1.0f, 500, 3, 1));
 
             // MeasureVCCDelay waits for socket 1's latched over-current, then for power good.
