@@ -311,12 +311,12 @@ namespace DalreNix
                 {
                     // do not use the PFX_PASSWORD because the pfx passphrase cannot be importated unless you know ahead of time that is it use
 
-                    t.AppendTagByteArray(DsxTag.SourceCollection, sourceCertificate2Collection.Export(X509ContentType.Pfx));
+                    t.AppendTagByteArray(DsxTag.SourceCollection, sourceCertificate2Collection.Export(X509ContentType.Pfx, ""));
                 }
 
                 if (sourceCertificate2 != null)
                 {
-                    t.AppendTagByteArray(DsxTag.SourceCert, sourceCertificate2.Export(X509ContentType.Pfx));
+                    t.AppendTagByteArray(DsxTag.SourceCert, sourceCertificate2.Export(X509ContentType.Pfx, ""));
                 }
 
                 if (targetPublicKeyBytes != null)
@@ -328,7 +328,7 @@ namespace DalreNix
                 if (targetCertificate2Collection != null)
                 {
                     // do not use the PFX_PASSWORD because the pfx passphrase cannot be importated unless you know ahead of time that is it use
-                    t.AppendTagByteArray(DsxTag.TargetCollection, targetCertificate2Collection.Export(X509ContentType.Pfx));
+                    t.AppendTagByteArray(DsxTag.TargetCollection, targetCertificate2Collection.Export(X509ContentType.Pfx, ""));
                 }
 
                 if (targetCertificate2 != null)

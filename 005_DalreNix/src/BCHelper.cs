@@ -589,11 +589,11 @@ namespace DalreNix {
 
                 switch (VelneVik.ParseSignatureAlgo(signatureAlgo)) {
                     case "1.2.840.113549.1.1.5":
-                        newAlgoIdentifier = new AlgorithmIdentifier(PkcsObjectIdentifiers.Sha1WithRsaEncryption);
+                        newAlgoIdentifier = new AlgorithmIdentifier(PkcsObjectIdentifiers.Sha1WithRsaEncryption, newTbsCert.Signature.Parameters);
                         newSignature = signatureBytes;
                         break;
                     case "1.2.840.113549.1.1.11":
-                        newAlgoIdentifier = new AlgorithmIdentifier(PkcsObjectIdentifiers.Sha256WithRsaEncryption);
+                        newAlgoIdentifier = new AlgorithmIdentifier(PkcsObjectIdentifiers.Sha256WithRsaEncryption, newTbsCert.Signature.Parameters);
                         newSignature = signatureBytes;
                         break;
                     case "1.2.840.10045.4.3.2":
@@ -606,9 +606,8 @@ namespace DalreNix {
                         break;
                     case "1.2.840.10045.4.3.4":
                         newAlgoIdentifier = new AlgorithmIdentifier(X9ObjectIdentifiers.ECDsaWithSha512);
-                        // The ECDSA branches pass 32 and 48 bytes per component for SHA-256 and
-                        // SHA-384; this SHA-512 branch passes 65.
-                        newSignature = BCHelper.GetAsnSignature(signatureBytes, 65);
+                        // A P-521 component is 66 bytes.
+                        newSignature = BCHelper.GetAsnSignature(signatureBytes, 66);
                         break;
                     default:
                         throw new Exception("unknown signature type " + signatureAlgo);

@@ -549,7 +549,7 @@ namespace DalreNix
                     }
                     else
                     {
-                        Tpm20VerifyPsv(certData);
+                        Tpm20VerifyPsv(certData, out _);
                     }
                     break;
             }
@@ -559,8 +559,9 @@ namespace DalreNix
 
         /// <summary>
         /// Runs the same checks as VerifyTpm, but the TPM generation is inferred from which
-        /// extensions are present. On TPM 1.2 the decrypted EC private key is returned. On TPM 2.0
-        /// the key stays in the TPM and ecPrivateKey stays null.
+        /// extensions are present. On TPM 1.2 and for a TPM 2.0 PSV certificate the decrypted EC
+        /// private key is returned. For a TPM 2.0 DorriTec certificate the key stays in the TPM and
+        /// ecPrivateKey stays null.
         /// </summary>
         public static TpmCertExtData GetEcPrivateKeyFromTpm(X509Certificate2 certificate2, out byte[] ecPrivateKey)
         {
@@ -593,10 +594,18 @@ namespace DalreNix
             {
                 if (!Arrays.AreEqual(certData.Tpm20SrkPublic, tpmGenSrkPublic))
                 {
-                    throw new Exception("Error verifying TPM 1.2 decryption.");
+                    throw new Exception("Error verifying TPM 2.0 SRK.");
                 }
 
-                Tpm20VerifyDorriTec(certData.Tpm20EcPublic, certData.Tpm20EcPrivate);
+                // A DorriTec certificate carries the TPM 2.0 private blob, otherwise it is a PSV certificate
+                if (certData.Tpm20EcPrivate != null)
+                {
+                    Tpm20VerifyDorriTec(certData.Tpm20EcPublic, certData.Tpm20EcPrivate);
+                }
+                else
+                {
+                    Tpm20VerifyPsv(certData, out ecPrivateKey);
+                }
             }
 
             return certData;
@@ -648,11 +657,11 @@ namespace DalreNix
             }
         }
 
-        // Routine to *Verify* PSV certificate.
-        public static void Tpm20VerifyPsv(TpmCertExtData tpmCertExt)
+        // Routine to *Verify* PSV certificate. The key it unseals is handed back in ecPrivateKey.
+        public static void Tpm20VerifyPsv(TpmCertExtData tpmCertExt, out byte[] ecPrivateKey)
         {
             // In PSV certificates BcEcPrivate holds the TPM-sealed blob written by Tpm20PsvCsr.
-            DorritecTpm20.UnsealData(tpmCertExt.BcEcPrivate, out var ecPrivateKey);
+            DorritecTpm20.UnsealData(tpmCertExt.BcEcPrivate, out ecPrivateKey);
 
             // The blob must be unsealed by the TPM, BouncyCastle checks the resulting key pair.
             if (!VelneVik.VerifyEcKeyPair(tpmCertExt.BcEcPublic, ecPrivateKey))

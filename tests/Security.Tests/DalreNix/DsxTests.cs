@@ -54,12 +54,20 @@ namespace Security.Tests.DalreNix
         }
 
         [Fact]
-        public void SourceKeysFromBinFilesSignTheFile()
+        public void SourceKeysFromBinAndCertificateFilesSignTheFile()
         {
             var source = Pki.EcKeyPair();
             var (dsx, _) = Encrypt(File("source.pub.bin", source.Public), File("source.key.bin", source.Private));
             DsxHelper.Parse(dsx, out DsxObject parsed);
             Assert.Equal(source.Public, parsed.SignaturePublicKey);
+
+            BCHelper.CreateSelfSignedCertificate("CN=DSX Source", null, "", "", "", null, null, out byte[] sourceCert, out byte[] sourcePriv);
+            var sourcePub = new System.Security.Cryptography.X509Certificates.X509Certificate2(sourceCert).GetPublicKey();
+            var (signed, key) = Encrypt(File("source.cer", sourceCert), File("source.key.der", Pki.OpensslKey(sourcePub, sourcePriv)));
+            Assert.Equal(PkiError.Success, DsxHelper.Parse(signed, out DsxObject withCert));
+            Assert.Equal(sourceCert, withCert.SourceCertificate2.RawData);
+            Assert.Equal(PkiError.Success, DsxHelper.Decrypt(withCert, VelneVik.GetOpensslPrivateKey(key), "SerialNumber", out byte[] plain));
+            Assert.Equal(_plain, plain);
 
             var other = Pki.EcKeyPair();
             var e = Assert.Throws<Exception>(() => Encrypt(File("other.pub.bin", other.Public), File("source2.key.bin", source.Private)));

@@ -101,6 +101,19 @@ namespace Security.Tests.DalreNix
             return cert;
         }
 
+        /// <summary>A self-signed certificate from BouncyCastle's certificate generator.</summary>
+        private static byte[] Generated(string dn, AsymmetricKeyParameter publicKey, AsymmetricKeyParameter privateKey, string algorithm)
+        {
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(BigInteger.One);
+            generator.SetIssuerDN(new X509Name(dn));
+            generator.SetSubjectDN(new X509Name(dn));
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+            generator.SetPublicKey(publicKey);
+            return generator.Generate(new Asn1SignatureFactory(algorithm, privateKey)).GetEncoded();
+        }
+
         [Fact]
         public void CertificatesAreMadeVerifiedAndReissued()
         {
@@ -179,15 +192,12 @@ namespace Security.Tests.DalreNix
         public void RsaSignedCertificatesVerify()
         {
             VelneVik.RsaKeyPairGeneration(out AsymmetricKeyParameter rsaPublic, out AsymmetricKeyParameter rsaPrivate, 1024);
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.One);
-            generator.SetIssuerDN(new X509Name("CN=RSA CA"));
-            generator.SetSubjectDN(new X509Name("CN=RSA CA"));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(rsaPublic);
-            byte[] cert = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", rsaPrivate)).GetEncoded();
+            byte[] cert = Generated("CN=RSA CA", rsaPublic, rsaPrivate, "SHA256WITHRSA");
             Assert.Equal(PkiError.Success, BCHelper.VerifyCertificate(cert, null));
+            var rsaCert = new X509CertificateParser().ReadCertificate(cert);
+            byte[] readded = BCHelper.AddSignature(rsaCert.GetTbsCertificate(), rsaCert.GetSignature(), "SHA256withRSA");
+            new X509CertificateParser().ReadCertificate(readded).Verify(rsaPublic);
+            Assert.Equal(cert, readded);                                // outer algorithm keeps the TBS's NULL parameters
             Assert.Equal("1.2.840.113549.1.1.1", BCHelper.GetKeypairOidFromCertificate(cert));
 
             // An RSA issuer reissues an EC template.
@@ -212,6 +222,18 @@ namespace Security.Tests.DalreNix
             byte[] resigned = BCHelper.AddSignature(tbs, r.Concat(s).ToArray(), "1.2.840.10045.4.3.2");
             Assert.Equal(PkiError.Success, BCHelper.VerifyCertificate(resigned, null));
             Assert.Throws<Exception>(() => BCHelper.AddSignature(tbs, signature, "SHA224withECDSA"));
+
+            // P-521: raw r||s of 66 bytes each.
+            var p521Generator = new Org.BouncyCastle.Crypto.Generators.ECKeyPairGenerator();
+            p521Generator.Init(new ECKeyGenerationParameters(Org.BouncyCastle.Asn1.Sec.SecObjectIdentifiers.SecP521r1, new Org.BouncyCastle.Security.SecureRandom()));
+            var p521 = p521Generator.GenerateKeyPair();
+            byte[] tbs521 = new X509CertificateParser().ReadCertificate(Generated("CN=P-521", p521.Public, p521.Private, "SHA512WITHECDSA")).GetTbsCertificate();
+            var signer = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA512withPLAIN-ECDSA");
+            signer.Init(true, p521.Private);
+            signer.BlockUpdate(tbs521, 0, tbs521.Length);
+            byte[] raw521 = signer.GenerateSignature();
+            Assert.Equal(132, raw521.Length);
+            new X509CertificateParser().ReadCertificate(BCHelper.AddSignature(tbs521, raw521, "SHA512withECDSA")).Verify(p521.Public);
             Assert.Throws<Exception>(() => BCHelper.ExtractSignature(new byte[] { 0x31, 0x00 }, out _));
         }
 
