@@ -46,19 +46,8 @@ namespace Security.Tests.Tpm
         [Fact]
         public void DsxForATpmHeldCertificateDecryptsWithoutAKeyFile()
         {
-            var cert = Certificate();
-            string dir = Path.Combine(Path.GetTempPath(), "dsx12-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                File.WriteAllBytes(Path.Combine(dir, "target.cer"), cert.RawData);
-                File.WriteAllText(Path.Combine(dir, "plain.txt"), "for the TPM's eyes only");
-                DsxHelper.Encryption("", "", Path.Combine(dir, "target.cer"), Path.Combine(dir, "plain.txt"), Path.Combine(dir, "plain.dsx"), "Field");
-                DsxHelper.Parse(Path.Combine(dir, "plain.dsx"), out DsxObject dsx);
-                Assert.Equal(PkiError.Success, DsxHelper.Decrypt(dsx, null, "Field", out byte[] plain));
-                Assert.Equal("for the TPM's eyes only", Encoding.ASCII.GetString(plain));
-            }
-            finally { Directory.Delete(dir, true); }
+            byte[] plain = TpmCa.DsxRoundTripWithoutKeyFile(Certificate(), Encoding.ASCII.GetBytes("for the TPM's eyes only"));
+            Assert.Equal("for the TPM's eyes only", Encoding.ASCII.GetString(plain));
         }
 
         [Fact]

@@ -141,16 +141,8 @@ namespace Security.Tests.Tpm
             Assert.Equal(psv.GetPublicKey(), psvData.BcEcPublic);
 
             // A DSX for the PSV certificate decrypts with the key the TPM unseals: no key file.
-            string dir = Path.Combine(Path.GetTempPath(), "psv-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
             byte[] plain = Encoding.ASCII.GetBytes("for the PSV system");
-            File.WriteAllBytes(Path.Combine(dir, "psv.cer"), psv.RawData);
-            File.WriteAllBytes(Path.Combine(dir, "plain.txt"), plain);
-            Assert.Equal(PkiError.Success, DsxHelper.Encryption("", "", Path.Combine(dir, "psv.cer"), Path.Combine(dir, "plain.txt"), Path.Combine(dir, "psv.dsx"), "SerialNumber"));
-            DsxHelper.Parse(Path.Combine(dir, "psv.dsx"), out DsxObject dsx);
-            Assert.Equal(PkiError.Success, DsxHelper.Decrypt(dsx, (byte[])null, "SerialNumber", out byte[] decrypted));
-            Assert.Equal(plain, decrypted);
-            Directory.Delete(dir, true);
+            Assert.Equal(plain, TpmCa.DsxRoundTripWithoutKeyFile(psv, plain));
 
             Assert.Null(TpmCa.GenerateCsr("DorritecCert", Uuid, "tpm20.csr.der"));   // no #9999: nothing written
         }

@@ -69,6 +69,23 @@ namespace Security.Tests.Tpm
             return csr;
         }
 
+        /// <summary>Encrypts plain as a DSX file for target, then parses and decrypts it with no key
+        /// file, so the key comes from the TPM.</summary>
+        public static byte[] DsxRoundTripWithoutKeyFile(System.Security.Cryptography.X509Certificates.X509Certificate2 target, byte[] plain)
+        {
+            string dir = Security.Tests.DalreNix.Pki.NewDir();
+            try
+            {
+                File.WriteAllBytes(Path.Combine(dir, "target.cer"), target.RawData);
+                File.WriteAllBytes(Path.Combine(dir, "plain.txt"), plain);
+                Xunit.Assert.Equal(PkiError.Success, DsxHelper.Encryption("", "", Path.Combine(dir, "target.cer"), Path.Combine(dir, "plain.txt"), Path.Combine(dir, "plain.dsx"), "Field"));
+                DsxHelper.Parse(Path.Combine(dir, "plain.dsx"), out DsxObject dsx);
+                Xunit.Assert.Equal(PkiError.Success, DsxHelper.Decrypt(dsx, (byte[])null, "Field", out byte[] decrypted));
+                return decrypted;
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
         public static byte[] Random(int n)
         {
             var b = new byte[n];
