@@ -279,7 +279,7 @@ namespace DalreNix
 
                 t.AppendTagByte(DsxTag.Mode, (byte)dsxMode);
                 t.AppendTagByteArray(DsxTag.DataDecryptPublicKey, dataCryptPublicBytes);
-                t.AppendTagDateTime(DsxTag.Timestamp, DateTime.Now);
+                t.AppendTagDateTime(DsxTag.Timestamp, DateTime.UtcNow);
 
                 t.AppendTagString(DsxTag.EncryptionOid, NistObjectIdentifiers.IdAes256Cbc.ToString());
                 t.AppendTagString(DsxTag.SignatureOid, BsiObjectIdentifiers.ecdsa_plain_SHA256.ToString());
@@ -311,12 +311,12 @@ namespace DalreNix
                 {
                     // do not use the PFX_PASSWORD because the pfx passphrase cannot be importated unless you know ahead of time that is it use
 
-                    t.AppendTagByteArray(DsxTag.SourceCollection, sourceCertificate2Collection.Export(X509ContentType.Pfx, ""));
+                    t.AppendTagByteArray(DsxTag.SourceCollection, PublicOnly(sourceCertificate2Collection).Export(X509ContentType.Pfx, ""));
                 }
 
                 if (sourceCertificate2 != null)
                 {
-                    t.AppendTagByteArray(DsxTag.SourceCert, sourceCertificate2.Export(X509ContentType.Pfx, ""));
+                    t.AppendTagByteArray(DsxTag.SourceCert, sourceCertificate2.Export(X509ContentType.Cert));
                 }
 
                 if (targetPublicKeyBytes != null)
@@ -328,7 +328,7 @@ namespace DalreNix
                 if (targetCertificate2Collection != null)
                 {
                     // do not use the PFX_PASSWORD because the pfx passphrase cannot be importated unless you know ahead of time that is it use
-                    t.AppendTagByteArray(DsxTag.TargetCollection, targetCertificate2Collection.Export(X509ContentType.Pfx, ""));
+                    t.AppendTagByteArray(DsxTag.TargetCollection, PublicOnly(targetCertificate2Collection).Export(X509ContentType.Pfx, ""));
                 }
 
                 if (targetCertificate2 != null)
@@ -358,7 +358,7 @@ namespace DalreNix
 
 
 
-                t.AppendTagDateTime(DsxTag.StartTimestamp, DateTime.Now);
+                t.AppendTagDateTime(DsxTag.StartTimestamp, DateTime.UtcNow);
                 t.AppendTagDateTime(DsxTag.EndTimestamp, DateTime.UtcNow.AddYears(1));
 
 
@@ -1175,6 +1175,12 @@ namespace DalreNix
             return sharedSecret;
 
 
+        }
+
+        // the certificates alone: a DSX file carries no private key of its signer or its target
+        private static X509Certificate2Collection PublicOnly(X509Certificate2Collection collection)
+        {
+            return new X509Certificate2Collection(collection.Cast<X509Certificate2>().Select(c => new X509Certificate2(c.RawData)).ToArray());
         }
 
         public static bool SignAndVerify(byte[] publicBytes, byte[] privateBytes, byte[] dataBytes, out byte[] signedBytes)

@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using DalreNix;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace Security.Tests.DalreNix
@@ -102,6 +106,35 @@ namespace Security.Tests.DalreNix
             Assert.ThrowsAny<Exception>(() => DsxHelper.Decrypt(parsed, rightKey, "OtherField", out _));
             e = Assert.Throws<Exception>(() => DsxHelper.Decrypt(parsed, Path.Combine(_dir, "missing.der"), dsx, Path.Combine(_dir, "o"), "SerialNumber"));
             Assert.Contains("BadPathOrMissingPrivateKeyFile", e.Message);
+
+            // a verification GUID that decrypts to other bytes fails the canary
+            var pair = Pki.EcKeyPair();
+            DsxHelper.Encryption(DsxMode.Encrypt, null, null, null, pair.Public, _plain.Take(16).ToArray(), "SerialNumber", null, null, null, null, null, null, out byte[] block);
+            DsxHelper.Parse(block, out DsxObject changed);
+            changed.VerificationGuid = changed.Data;
+            e = Assert.Throws<Exception>(() => DsxHelper.Decrypt(changed, pair.Private, "SerialNumber", out _));
+            Assert.Contains("FailedGuidHashCheck", e.Message);
+        }
+
+        [Fact]
+        public void CertificatesGoIntoTheFileWithoutTheirKeys()
+        {
+            BCHelper.CreateSelfSignedCertificate("CN=DSX Source", null, "", "", "", null, null, out byte[] cert, out byte[] priv);
+            var store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry("source", new AsymmetricKeyEntry(VelneVik.GetEcPrivateKeyParameters(priv)), new[] { new X509CertificateEntry(new X509CertificateParser().ReadCertificate(cert)) });
+            var pfx = new MemoryStream();
+            store.Save(pfx, "secret".ToCharArray(), new SecureRandom());
+            var withKey = new X509Certificate2Collection();
+            withKey.Import(pfx.ToArray(), "secret", X509KeyStorageFlags.Exportable);
+            Assert.True(withKey[0].HasPrivateKey);
+
+            Assert.Equal(PkiError.Success, DsxHelper.Encryption(DsxMode.Encrypt, null, withKey[0].GetPublicKey(), priv, Pki.EcKeyPair().Public, _plain, "SerialNumber",
+                                                                withKey[0], withKey, null, withKey, null, null, out byte[] dsx));
+            Assert.Equal(PkiError.Success, DsxHelper.Parse(dsx, out DsxObject parsed));
+            Assert.Equal(cert, parsed.SourceCertificate2.RawData);
+            Assert.False(parsed.SourceCertificate2.HasPrivateKey);
+            Assert.False(parsed.SourceCertificate2Collection[0].HasPrivateKey);
+            Assert.False(parsed.TargetCertificate2Collection[0].HasPrivateKey);
         }
 
         [Fact]
