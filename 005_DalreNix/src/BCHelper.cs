@@ -790,7 +790,8 @@ namespace DalreNix {
                     rsaSigner = new RsaDigestSigner(new Sha224Digest());
                     break;
                 case "1.2.840.10045.4.1":
-                    dOid = X9ObjectIdentifiers.ECDsaWithSha1;
+                    // SHA-1 names no curve: the key is read on P-256, the curve these helpers make
+                    dOid = SecObjectIdentifiers.SecP256r1;
                     break;
                 case "1.2.840.10045.4.3.1":
                     // For ECDSA the signature OID is mapped to a curve used to parse the key, as

@@ -26,6 +26,7 @@ public class DorritecTpm {
             string errMsg = String.Format("Error signing challenge: {0} result: {1}", challenge, sigBytes);
             HpaLogger.Error(errMsg);
             Console.WriteLine(errMsg);
+            return 1;
         }
 
         HpaLogger.Info("Success");
@@ -46,8 +47,11 @@ public class DorritecTpm {
 
         TpmCertExtData tpmCertExtDataFromCert = TpmHelper.ParseDorritecCert(certificate2);
 
+        var tpm20 = DorritecTpm20.CreateTpm2();
+        byte[] srkPublic = DorritecTpm20.GetSrkPublicKey20(tpm20);
+        DorritecTpm20.DeleteTpm2(tpm20);
         if (!Org.BouncyCastle.Utilities.Arrays.AreEqual(
-            DorritecTpm20.GetSrkPublicKey20(DorritecTpm20.CreateTpm2()), tpmCertExtDataFromCert.Tpm20SrkPublic))
+            srkPublic, tpmCertExtDataFromCert.Tpm20SrkPublic))
         {
             throw new Exception("Wrong TPM. SRK Public Key does not match Certificate. Aborting certificate installation.");
         }

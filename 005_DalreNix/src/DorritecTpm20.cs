@@ -79,8 +79,8 @@ namespace DalreNix
             }
             catch (Exception e)
             {
-                // Rethrowing with "throw e" resets the stack trace. The device is also not closed
-                // on this path.
+                // Rethrowing with "throw e" resets the stack trace.
+                tpm20Device.Close();
                 throw e;
             }               
 
@@ -145,6 +145,7 @@ namespace DalreNix
             }
             catch (Exception e)
             {
+                tpm20Device.Close();
                 throw e;
             }              
           
@@ -389,9 +390,9 @@ namespace DalreNix
             NCryptTypes.ErrorCode result = NCryptTypes.ErrorCode.Success;
             clearData = null;
 
+            TbsDevice tbsDevice = new TbsDevice(true);
             try
             {
-                TbsDevice tbsDevice = new TbsDevice(true);
                 tbsDevice.Connect();
                 Tpm2 tpm = new Tpm2(tbsDevice, Behavior.Strict);
                 // Inform the TPM that we're going to send commands with authorization.
@@ -425,10 +426,12 @@ namespace DalreNix
             catch (Exception e)
             {
                 System.Console.WriteLine("Exception occurred: {0}", e.Message);
+                result = NCryptTypes.ErrorCode.InternalError;
             }
             finally
             {
-
+                // Closing the context also flushes the key loaded through it.
+                tbsDevice.Close();
             }
             return result;
 
@@ -479,8 +482,7 @@ namespace DalreNix
 
         /// <summary>
         /// Signs a 32-byte digest with the stored ECC key and verifies it through an externally
-        /// loaded public copy before returning r and s. A failed verification throws, and then the
-        /// device is left open.
+        /// loaded public copy before returning r and s. A failed verification throws.
         /// </summary>
         public static void SignHash(
         byte [] hashToSign,
@@ -542,6 +544,7 @@ namespace DalreNix
             }
             catch (Exception e)
             {
+                tpm20Device.Close();
                 throw e;
             }
 
@@ -576,6 +579,7 @@ namespace DalreNix
             }
             catch (Exception e)
             {
+                tpm20Device.Close();
                 throw e;
             }
             tpm20Device.Close();
@@ -641,6 +645,7 @@ namespace DalreNix
             }
             catch (Exception e)
             {
+                tpm20Device.Close();
                 throw e;
             }
 
@@ -751,6 +756,7 @@ namespace DalreNix
             }
             catch (Exception e)
             {
+                tpm20Device.Close();
                 throw e;
             }
             tpm20Device.Close();
@@ -861,6 +867,7 @@ namespace DalreNix
             }
             catch (Exception e)
             {
+                tpm20Device.Close();
                 throw e;
             }
             tpm20Device.Close();

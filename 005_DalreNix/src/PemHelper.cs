@@ -92,11 +92,12 @@ namespace DalreNix
         }
 
         /// <summary>
-        /// Encodes a byte array into a PEM string
+        /// Encodes a byte array into a PEM string. A PemType instance names no tag, so the bytes
+        /// are written as a BYTE ARRAY.
         /// </summary>
         public static string WriteBytesAsPem(PemType tag, byte[] bytes4Pem)
         {
-            return WriteBytesAsPem(tag, bytes4Pem);
+            return WriteBytesAsPem(PemType.BYTE_ARRAY, bytes4Pem);
         }
 
         /// <summary>

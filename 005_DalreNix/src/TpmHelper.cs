@@ -305,6 +305,7 @@ namespace DalreNix
             {
                 var tpm20 = DorritecTpm20.CreateTpm2();
                 var tpmSrkPublicKey = DorritecTpm20.GetSrkPublicKey20(tpm20);
+                DorritecTpm20.DeleteTpm2(tpm20);
                 // The private key is created inside the TPM and only the public X and Y come back.
                 // This assignment replaces the static EcPubBytesX and EcPubBytesY arrays.
                 DorritecTpm20.TpmCreateEccKeypair(out EcPubBytesX, out EcPubBytesY);
@@ -384,8 +385,9 @@ namespace DalreNix
                     GetSrkPublicKey12(out srkPublicKey);
                     break;
                 case DorritecTpm12.TPM_VERSION_20:
-                    // Opens a new TBS connection on every call instead of reusing one.
-                    srkPublicKey = DorritecTpm20.GetSrkPublicKey20(new Tpm2(new TbsDevice(true), Behavior.Passthrough));
+                    // Opens a new TBS connection on every call and closes it after the read.
+                    using (var tpm2 = new Tpm2(new TbsDevice(true), Behavior.Passthrough))
+                        srkPublicKey = DorritecTpm20.GetSrkPublicKey20(tpm2);
                     break;
             }
         }
@@ -421,9 +423,9 @@ namespace DalreNix
             HpaLogger.Debug("");
 
             // The ownership and flag values below are only logged and never affect the result. A
-            // failed flag read still ends the method without an SRK.
+            // failed ownership or flag read still ends the method without an SRK.
             HpaLogger.Debug("Read TPM Ownership Property");
-            DorritecTpm12.Tpm12GetIsOwned(hContext, out var isOwnerResult);
+            errorCode = DorritecTpm12.Tpm12GetIsOwned(hContext, out var isOwnerResult);
             HpaLogger.Debug(string.Format("GetIsOwned: TBS_RESULT {0} (0x{1:x8})", errorCode, (uint)errorCode));
             if (errorCode != NCryptTypes.ErrorCode.Success)
             {
@@ -536,7 +538,9 @@ namespace DalreNix
                     VerifyTpm12(certData.TpmWrapPrivate, certData.BcEcPublic, certData.BcEcPrivate, out ecPrivateKeyTest);
                     break;
                 case 2:
-                    tpmGenSrkPublic = DorritecTpm20.GetSrkPublicKey20(DorritecTpm20.CreateTpm2());
+                    var tpm20 = DorritecTpm20.CreateTpm2();
+                    tpmGenSrkPublic = DorritecTpm20.GetSrkPublicKey20(tpm20);
+                    DorritecTpm20.DeleteTpm2(tpm20);
                     if (!Arrays.AreEqual(certData.Tpm20SrkPublic, tpmGenSrkPublic))
                     {
                         throw new Exception("Error verifying TPM 2.0 SRK.");

@@ -14,6 +14,7 @@ using Org.BouncyCastle.Asn1.TeleTrust;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Modes;
@@ -289,6 +290,10 @@ namespace DalreNix
                     s = new byte[der[index]];
                     Array.Copy(der, index + 1, s, 0, s.Length);
                 }
+                else
+                {
+                    return false;
+                }
             }
             else
             {
@@ -396,7 +401,7 @@ namespace DalreNix
         {
             try
             {
-                IAsymmetricBlockCipher engine = new RsaEngine();
+                IAsymmetricBlockCipher engine = new OaepEncoding(new RsaEngine());
                 engine.Init(forEncryption, key);
                 int blockSize = engine.GetInputBlockSize();
                 List<byte> ecnrypted = new List<byte>();

@@ -45,6 +45,11 @@ namespace Security.Tests.DalreNix
             byte[] cipher = VelneVik.RsaEncryptDecrypt(secret, pub, true);
             Assert.Equal(128, cipher.Length);
             Assert.Equal(secret, VelneVik.RsaEncryptDecrypt(cipher, priv, false));
+            Assert.NotEqual(cipher, VelneVik.RsaEncryptDecrypt(secret, pub, true));         // padded: not deterministic
+
+            byte[] zeros = new byte[200];                                                   // two blocks, leading zeros kept
+            zeros[199] = 1;
+            Assert.Equal(zeros, VelneVik.RsaEncryptDecrypt(VelneVik.RsaEncryptDecrypt(zeros, pub, true), priv, false));
         }
 
         [Fact]
@@ -92,6 +97,7 @@ namespace Security.Tests.DalreNix
             Assert.True(pem.Split('\n').All(line => line.TrimEnd('\r').Length <= 64));
             Assert.Equal(bytes, PemHelper.ReadBytesFromPem(pem, out string tag));
             Assert.Equal("BYTE ARRAY", tag);
+            Assert.Equal(pem, PemHelper.WriteBytesAsPem(new PemType(), bytes));
             Assert.Null(PemHelper.ReadBytesFromPem("no pem here", out tag));
             Assert.Null(tag);
             PemHelper.TestPkcs8Plain();

@@ -146,6 +146,12 @@ namespace Security.Tests.DalreNix
             Assert.Equal(templateCert.SerialNumber, kept.SerialNumber);
             Assert.Equal(templateCert.NotAfter, kept.NotAfter);
             Assert.Throws<Exception>(() => BCHelper.UpdateCertificateCore(template, ca, caKey, null, "", null, "", "", "", "MD5withRSA"));
+
+            // ecdsa-with-SHA1 names no curve: the P-256 key is read as such
+            var sha1Key = Pki.EcKeyPair();
+            byte[] sha1Cert = Generated("CN=SHA-1", VelneVik.GetEcPublicKeyParameters(sha1Key.Public, Org.BouncyCastle.Asn1.Sec.SecObjectIdentifiers.SecP256r1, "EC"),
+                VelneVik.GetEcPrivateKeyParameters(sha1Key.Private), "SHA1WITHECDSA");
+            Assert.Equal(PkiError.Success, BCHelper.VerifyCertificate(sha1Cert, null));
         }
 
         [Fact]

@@ -105,6 +105,8 @@ namespace Security.Tests.Tpm
             DorritecTpm20.SetTpmPublicPrivateBlobs(pub, priv);
             Assert.ThrowsAny<Exception>(() => DorritecTpm20.SignHash(new byte[32], out _, out _));
             Assert.Null(DorritecTpm20.RsaDecrypt(DorritecTpm20.CreateTpm2(), pub, priv, new byte[256]));
+            Assert.NotEqual(NCryptTypes.ErrorCode.Success, DorritecTpm20.TpmRsaDecrypt(new byte[256], 2048, out byte[] clear));
+            Assert.Null(clear);
         }
 
         private static X509Certificate2 Certificate(string commonName, Func<Org.BouncyCastle.Asn1.DerObjectIdentifier, byte[], byte[]> change = null)
