@@ -11,6 +11,7 @@ namespace AlbeRo.LumenX.Fpga
     {
         private const int PORT = 32000;
         private const string ADDR = "127.0.0.1";
+        private const int RECEIVE_TIMEOUT_MS = 5000;
 
         /// <summary>
         /// Dispose of this TCP Client
@@ -47,6 +48,8 @@ namespace AlbeRo.LumenX.Fpga
                 {
                     client.SendBufferSize = 1024;
                     client.NoDelay = true;
+                    // A reply that does not come in time throws, and the bus lock is released.
+                    client.ReceiveTimeout = RECEIVE_TIMEOUT_MS;
                     return client;
                 }
             }
@@ -197,9 +200,7 @@ namespace AlbeRo.LumenX.Fpga
                         // Get Response. Will throw exception for timeout
                         byte[] _response = new byte[1024];
                         _client.GetStream().Read(_response, 0, _response.Length);
-                        // Unlike the other replies, this one is not trimmed, so the caller gets
-                        // the whole 1024-character string including trailing NUL characters.
-                        string _rs = System.Text.Encoding.ASCII.GetString(_response);
+                        string _rs = System.Text.Encoding.ASCII.GetString(_response).Trim('\0');
                         DisposeClient(_client);
                         return _rs;
                     }
@@ -247,12 +248,8 @@ namespace AlbeRo.LumenX.Fpga
                 // put_arg is just a parameter holder from this object to the GATEWare object down PCIe
                 string _filename = "/tmp/put_arg";
                 // The path is passed through this file instead of in the command itself, and the
-                // command only carries the file name. Concurrent Put calls share this one file,
-                // and the last writer wins.
-                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(_filename))
-                {
-                    sw.Write(s);
-                }
+                // command only carries the file name. The file is written under the bus lock, so
+                // concurrent Put calls each send their own path.
 
                 // Send Request to FPGA Application
                 /// All lock calls (Ready, Info, Put and StorageDevice 
@@ -267,6 +264,10 @@ namespace AlbeRo.LumenX.Fpga
                     _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, 1000);
                     if (_locked)
                     {
+                        using (System.IO.StreamWriter sw = new System.IO.StreamWriter(_filename))
+                        {
+                            sw.Write(s);
+                        }
                         // The service's reply is read but not checked, so Put gives the caller no
                         // sign of success or failure.
                         string _s = string.Format("put {0}", _filename);
@@ -415,8 +416,14 @@ namespace AlbeRo.LumenX.Fpga
                         _client.GetStream().Write(_b, 0, _b.Length);
                         // Get Response. Will throw exception for timeout
                         byte[] _response = new byte[1024];
-                        _client.GetStream().Read(_response, 0, _response.Length);
-                        string _rs = System.Text.Encoding.ASCII.GetString(_response).Trim('\0');
+                        // A long reply takes more than one read: read on to its closing bytes tag
+                        // or the end of the stream.
+                        string _rs = string.Empty;
+                        int _n;
+                        while (!_rs.Contains("</bytes>") && (_n = _client.GetStream().Read(_response, 0, _response.Length)) > 0)
+                        {
+                            _rs += System.Text.Encoding.ASCII.GetString(_response, 0, _n);
+                        }
                         DisposeClient(_client);
                         // The reply must begin with the success tag. The byte values then follow,
                         // wrapped in bytes tags.

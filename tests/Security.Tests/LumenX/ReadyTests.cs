@@ -1,4 +1,8 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using AlbeRo.LumenX.Fpga;
 using AlbeRo.Viper.DriverInterface.Driver;
 using Xunit;
@@ -23,6 +27,19 @@ namespace Security.Tests.LumenX
 
             Assert.True(_ready.WriteStore("fpga0", 16, new byte[] { 1, 128, 255 }));
             Assert.Equal(new byte[] { 1, 128, 255 }, _ready.ReadStore("fpga0", 16, 3));
+            Assert.Equal(Enumerable.Repeat((byte)255, 300), _ready.ReadStore("fpga0", 1000, 300));   // a reply of over 1024 bytes
+        }
+
+        [Fact]
+        public void ASilentServiceTimesOut()
+        {
+            using (new TcpClient("127.0.0.1", 32000))          // the service waits on a client that sends nothing
+            {
+                var ready = Task.Run(() => _ready.IsReady("fpga0"));
+                Assert.True(ready.Wait(TimeSpan.FromSeconds(20)));
+                Assert.False(ready.Result);
+            }
+            Assert.True(_ready.IsReady("fpga0", 3));
         }
 
         [Fact]
