@@ -61,6 +61,7 @@ namespace AlbeRo.LumenX.LinuxHardware
 
 			if (_mmapPtr == Syscall.MAP_FAILED)
 			{
+				Syscall.close(_fileDescriptor);
 				throw new ArgumentException($"Unable to mmap file:{_driverFile}", nameof(driverFile));
 			}
 		   
@@ -71,6 +72,8 @@ namespace AlbeRo.LumenX.LinuxHardware
 			//  Not calling unmap because registers can outlive this object
 			//  I haven't found a safe way to guarantee the references are disposed before unmapping
          // By not unmapping, we are guaranteed the ptr will at least be valid
+			// The mapping stays valid after its descriptor is closed.
+			Syscall.close(_fileDescriptor);
 		}
 
 		public IRegister GetRegister(int wordOffset)

@@ -53,13 +53,14 @@ namespace AlbeRo.LumenX.LinuxHardware
             try
             {
                 // dutIds is ignored here. The data goes to whatever the DMA node targets.
-                // Exceptions are logged and not rethrown, so callers do not see failures.
+                // Exceptions are logged and rethrown, so callers see failures.
                 _dutFile.Write(data, 0, length);
                 _dutFile.Flush(true);
             }
             catch (Exception ex)
             {
                 FENBENOLogManager.GetCurrentClassLogger().ErrorException("Exception in Single DMA WriteToDuts", ex);
+                throw;
             }
         }
 
@@ -80,7 +81,7 @@ namespace AlbeRo.LumenX.LinuxHardware
             catch (Exception ex)
             {
                 FENBENOLogManager.GetCurrentClassLogger().ErrorException("Exception in Single DMA ReadFromDut (no length)", ex);
-                
+                throw;
             }
         }
 
@@ -91,7 +92,7 @@ namespace AlbeRo.LumenX.LinuxHardware
                 using (var bs = new BufferedStream(new FileStream(_dmaFile, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)))
                 {
                     // length must not exceed data.Length, or Read throws. That exception is logged
-                    // and not rethrown.
+                    // and rethrown.
                     bs.Read(data, 0, length);
                     bs.Flush();
                 }
@@ -99,7 +100,7 @@ namespace AlbeRo.LumenX.LinuxHardware
             catch (Exception ex)
             {
                 FENBENOLogManager.GetCurrentClassLogger().ErrorException("Exception in Single DMA ReadFromDut (with length)", ex);
-
+                throw;
             }
         }
 
