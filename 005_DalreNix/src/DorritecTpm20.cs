@@ -301,6 +301,7 @@ namespace DalreNix
             byte[] encryptedData)
         {
             byte[] clearData = null;
+            TpmHandle formerHandle = null;
 
             try
             {
@@ -310,7 +311,6 @@ namespace DalreNix
 
                 // Inform the TPM that we're going to send commands with authorization.
                 TpmHandle ph20 = TpmHandle.Persistent(1);
-                TpmHandle formerHandle = null;
 
                 tpm._Behavior.Strict = true;
                 formerHandle = tpm[Auth.Pw].Load(ph20, CreatePrivate, CreatePublic);
@@ -326,6 +326,11 @@ namespace DalreNix
             catch (Exception e)
             {
                 System.Console.WriteLine("Exception occurred: {0}", e.Message);
+                // The caller's connection stays open: the key loaded above must not stay behind.
+                if (formerHandle != null && clearData == null)
+                {
+                    tpm.FlushContext(formerHandle);
+                }
             }
             finally
             {

@@ -236,12 +236,14 @@ namespace DalreNix
         {
             bool returnCode = true;
             var filePath = CsrPathname + "tpm20.csr.der";
+            Tpm2 tpm20 = null;
 
             try
             {
                 // This connection serves only the SRK read and is released by DeleteTpm2 before
-                // the CSR is built. SealData and UnsealData do not take it.
-                var tpm20 = DorritecTpm20.CreateTpm2();
+                // the CSR is built, or in the catch below when a step before that throws. SealData
+                // and UnsealData do not take it.
+                tpm20 = DorritecTpm20.CreateTpm2();
 
                 // Use Bouncy Castle to create the ECDSA key
                 VelneVik.EcKeyPairGeneration(out var ecPublicKey, out var ecPrivateKey, "prime256v1");
@@ -287,6 +289,7 @@ namespace DalreNix
                 HpaLogger.Error(ex.ToString());
                 HpaLogger.Error(ex.StackTrace);
                 returnCode = false;
+                DorritecTpm20.DeleteTpm2(tpm20);
             }
 
             HpaLogger.Debug("PSV CSR generated, written to: " + filePath);
