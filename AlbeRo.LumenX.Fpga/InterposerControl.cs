@@ -21,6 +21,8 @@ namespace AlbeRo.LumenX.Fpga
         private const int MIN_OC_THRESHOLD_mA = 22;
         private const int MAX_OC_THRESHOLD_mA = 1000;
 
+        internal const int I2C_LOCK_TIMEOUT_mS = 1000;
+
         private float currentVccRawVoltage = 0;
         private float currentVioRawVoltage = 0;
         private float currentVadjVoltage = 0;
@@ -315,10 +317,10 @@ namespace AlbeRo.LumenX.Fpga
             switch (led)
             {
                 case Led.Green:
-                    opGroupNum = (int)0;
+                    opGroupNum = 0;
                     break;
                 case Led.Red:
-                    opGroupNum = (int)1;
+                    opGroupNum = 1;
                     break;
                 case Led.Yellow:
                     opGroupNum = 2;
@@ -621,12 +623,8 @@ namespace AlbeRo.LumenX.Fpga
                 Thread.Sleep(1000);
             }
 
-            DateTime d= new DateTime();
-            DateTime d2 = new DateTime();
-
-            
             //Start time
-            d = DateTime.Now;
+            DateTime start = DateTime.Now;
 
             WriteShiftChain(DUT_VCC_ENABLE_GROUP_OFFSET + getDutOffset(dutNum), true);
             ResetVCCPGState();
@@ -638,9 +636,9 @@ namespace AlbeRo.LumenX.Fpga
 
                 ResetVCCPGState();
             }
-            d2 = DateTime.Now;
+            DateTime end = DateTime.Now;
 
-            _logger.Debug("Elapsed Time for PG: {0}", (d2 - d).TotalMilliseconds);
+            _logger.Debug("Elapsed Time for PG: {0}", (end - start).TotalMilliseconds);
         }
 
 
@@ -1095,11 +1093,11 @@ namespace AlbeRo.LumenX.Fpga
 
             if (threshold == VoltageThreshold.High)
             {
-                if (direction == voltageDirection.LowtoHigh && startingVoltage > (float)2.5)
+                if (direction == voltageDirection.LowtoHigh && startingVoltage > 2.5f)
                 {
                     throw new ArgumentException();
                 }
-                else if (direction == voltageDirection.HightoLow && startingVoltage < (float)2.5)
+                else if (direction == voltageDirection.HightoLow && startingVoltage < 2.5f)
                 {
                     throw new ArgumentException();
                 }
@@ -1159,11 +1157,11 @@ namespace AlbeRo.LumenX.Fpga
             }
             else if (threshold == VoltageThreshold.Low)
             {
-                if (direction == voltageDirection.LowtoHigh && startingVoltage > (float)1.25)
+                if (direction == voltageDirection.LowtoHigh && startingVoltage > 1.25f)
                 {
                     throw new ArgumentException();
                 }
-                else if (direction == voltageDirection.HightoLow && startingVoltage < (float)1.25)
+                else if (direction == voltageDirection.HightoLow && startingVoltage < 1.25f)
                 {
                     throw new ArgumentException();
                 }
@@ -1263,11 +1261,11 @@ namespace AlbeRo.LumenX.Fpga
 
             if (threshold == VoltageThreshold.High)
             {
-                if (direction == voltageDirection.LowtoHigh && startingVoltage > (float)2.5)
+                if (direction == voltageDirection.LowtoHigh && startingVoltage > 2.5f)
                 {
                     throw new ArgumentException();
                 }
-                else if (direction == voltageDirection.HightoLow && startingVoltage < (float)2.5)
+                else if (direction == voltageDirection.HightoLow && startingVoltage < 2.5f)
                 {
                     throw new ArgumentException();
                 }
@@ -1325,11 +1323,11 @@ namespace AlbeRo.LumenX.Fpga
             }
             else if (threshold == VoltageThreshold.Low)
             {
-                if (direction == voltageDirection.LowtoHigh && startingVoltage > (float)1.25)
+                if (direction == voltageDirection.LowtoHigh && startingVoltage > 1.25f)
                 {
                     throw new ArgumentException();
                 }
-                else if (direction == voltageDirection.HightoLow && startingVoltage < (float)1.25)
+                else if (direction == voltageDirection.HightoLow && startingVoltage < 1.25f)
                 {
                     throw new ArgumentException();
                 }
@@ -1505,10 +1503,9 @@ namespace AlbeRo.LumenX.Fpga
             try
             {
                 
-                // Waits up to 1000 ms for the lock that SetDAC also uses. The value comes from
-                // MAX_OC_THRESHOLD_mA. If the wait fails, the method returns -1 instead of a
-                // reading.
-                if(!System.Threading.Monitor.TryEnter(i2cLockObject, MAX_OC_THRESHOLD_mA))
+                // Waits up to 1000 ms for the lock that SetDAC also uses. If the wait fails, the
+                // method returns -1 instead of a reading.
+                if(!System.Threading.Monitor.TryEnter(i2cLockObject, I2C_LOCK_TIMEOUT_mS))
                 {
                     //Unable to get lock of I2C object.
                     //Possibly due to another thread using it
@@ -1647,8 +1644,7 @@ namespace AlbeRo.LumenX.Fpga
             // Inform voltage setting is out of range.
             if (voltage < minVoltage)
             {
-                string information = string.Format("Voltage Out of Range: Requested voltage ({0}) is limited to {1}", voltage, minVoltage);
-                _logger.Debug(information);
+                _logger.Debug("Voltage Out of Range: Requested voltage ({0}) is limited to {1}", voltage, minVoltage);
                 // A clamped request is pulled 1 mV inside the range, so a clamped value never
                 // produces exactly code 0 or the full-scale code.
                 voltage = minVoltage + 0.001f;
@@ -1656,8 +1652,7 @@ namespace AlbeRo.LumenX.Fpga
 
             if (voltage > maxVoltage)
             {
-                string information = string.Format("Voltage Out of Range: Requested voltage ({0}) is limited to {1}", voltage, maxVoltage);
-                _logger.Debug(information);
+                _logger.Debug("Voltage Out of Range: Requested voltage ({0}) is limited to {1}", voltage, maxVoltage);
                 voltage = maxVoltage - 0.001f;
             }
 
@@ -1722,7 +1717,7 @@ namespace AlbeRo.LumenX.Fpga
             try
             {
                 //On Acquire
-                System.Threading.Monitor.TryEnter(i2cLockObject, MAX_OC_THRESHOLD_mA); //purge adc call since it was also seeing i2c issues.
+                System.Threading.Monitor.TryEnter(i2cLockObject, I2C_LOCK_TIMEOUT_mS); //purge adc call since it was also seeing i2c issues.
 
                 // The result of TryEnter is ignored. Ownership is checked here instead, and
                 // IsEntered is true only for the thread that holds the lock.

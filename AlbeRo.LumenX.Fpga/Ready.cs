@@ -94,23 +94,23 @@ namespace AlbeRo.LumenX.Fpga
                     // The lock is held until the reply has been read, so that no other request
                     // (Info, Put, WriteStore, ReadStore) can get its answer mixed into this one.
                     // If the lock is not free within one second the request is never sent.
-                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, 1000);
+                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, InterposerControl.I2C_LOCK_TIMEOUT_mS);
                     if (_locked)
                     {
-                        string _s = string.Format("ready {0}", name);
-                        byte[] _b = System.Text.Encoding.ASCII.GetBytes(_s);
-                        _client.GetStream().Write(_b, 0, _b.Length);
+                        string _request = string.Format("ready {0}", name);
+                        byte[] _requestBytes = System.Text.Encoding.ASCII.GetBytes(_request);
+                        _client.GetStream().Write(_requestBytes, 0, _requestBytes.Length);
                         // Get Response. Will throw exception for timeout
                         byte[] _response = new byte[1024];
                         // A single Read is taken as the whole reply; a reply longer than 1024
                         // bytes, or one split across reads, is cut short here.
                         _client.GetStream().Read(_response, 0, _response.Length);
-                        string _rs = System.Text.Encoding.ASCII.GetString(_response).Trim('\0');
+                        string _reply = System.Text.Encoding.ASCII.GetString(_response).Trim('\0');
                         DisposeClient(_client);
                         // Success is an exact match on the whole reply after trailing NUL padding
                         // is trimmed, so any extra text such as an Empty message or a newline
                         // makes this return false.
-                        return _rs.Equals("<error> 0 </error>");
+                        return _reply.Equals("<error> 0 </error>");
                     }
                     else
                     {
@@ -191,18 +191,18 @@ namespace AlbeRo.LumenX.Fpga
                 bool _locked = false;
                 try
                 {
-                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, 1000);
+                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, InterposerControl.I2C_LOCK_TIMEOUT_mS);
                     if (_locked)
                     {
-                        string _s = string.Format("info {0}", name);
-                        byte[] _b = System.Text.Encoding.ASCII.GetBytes(_s);
-                        _client.GetStream().Write(_b, 0, _b.Length);
+                        string _request = string.Format("info {0}", name);
+                        byte[] _requestBytes = System.Text.Encoding.ASCII.GetBytes(_request);
+                        _client.GetStream().Write(_requestBytes, 0, _requestBytes.Length);
                         // Get Response. Will throw exception for timeout
                         byte[] _response = new byte[1024];
                         _client.GetStream().Read(_response, 0, _response.Length);
-                        string _rs = System.Text.Encoding.ASCII.GetString(_response).Trim('\0');
+                        string _reply = System.Text.Encoding.ASCII.GetString(_response).Trim('\0');
                         DisposeClient(_client);
-                        return _rs;
+                        return _reply;
                     }
                     else
                     {
@@ -261,7 +261,7 @@ namespace AlbeRo.LumenX.Fpga
                 bool _locked = false;
                 try
                 {
-                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, 1000);
+                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, InterposerControl.I2C_LOCK_TIMEOUT_mS);
                     if (_locked)
                     {
                         using (System.IO.StreamWriter sw = new System.IO.StreamWriter(_filename))
@@ -270,13 +270,12 @@ namespace AlbeRo.LumenX.Fpga
                         }
                         // The service's reply is read but not checked, so Put gives the caller no
                         // sign of success or failure.
-                        string _s = string.Format("put {0}", _filename);
-                        byte[] _b = System.Text.Encoding.ASCII.GetBytes(_s);
-                        _client.GetStream().Write(_b, 0, _b.Length);
+                        string _request = string.Format("put {0}", _filename);
+                        byte[] _requestBytes = System.Text.Encoding.ASCII.GetBytes(_request);
+                        _client.GetStream().Write(_requestBytes, 0, _requestBytes.Length);
                         // Get Response. Will throw exception for timeout
                         byte[] _response = new byte[1024];
                         _client.GetStream().Read(_response, 0, _response.Length);
-                        _response.ToString();
                         DisposeClient(_client);
                         return;
                     }
@@ -343,18 +342,18 @@ namespace AlbeRo.LumenX.Fpga
                 bool _locked = false;
                 try
                 {
-                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, 1000);
+                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, InterposerControl.I2C_LOCK_TIMEOUT_mS);
                     if (_locked)
                     {
-                        string _s = string.Format("eewrite {0} {1} {2} {3}", name, offset, values.Length, values_sb.ToString());
-                        byte[] _b = System.Text.Encoding.ASCII.GetBytes(_s);
-                        _client.GetStream().Write(_b, 0, _b.Length);
+                        string _request = string.Format("eewrite {0} {1} {2} {3}", name, offset, values.Length, values_sb.ToString());
+                        byte[] _requestBytes = System.Text.Encoding.ASCII.GetBytes(_request);
+                        _client.GetStream().Write(_requestBytes, 0, _requestBytes.Length);
                         // Get Response. Will throw exception for timeout
                         byte[] _response = new byte[1024];
                         _client.GetStream().Read(_response, 0, _response.Length);
-                        string _rs = System.Text.Encoding.ASCII.GetString(_response).Trim('\0');
+                        string _reply = System.Text.Encoding.ASCII.GetString(_response).Trim('\0');
                         DisposeClient(_client);
-                        return _rs.Equals("<error> 0 </error>");
+                        return _reply.Equals("<error> 0 </error>");
                     }
                     else
                     {
@@ -408,50 +407,50 @@ namespace AlbeRo.LumenX.Fpga
                 bool _locked = false;
                 try
                 {
-                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, 1000);
+                    _locked = System.Threading.Monitor.TryEnter(InterposerControl.i2cLockObject, InterposerControl.I2C_LOCK_TIMEOUT_mS);
                     if (_locked)
                     {
-                        string _s = string.Format("eeread {0} {1} {2}", name, offset, count);
-                        byte[] _b = System.Text.Encoding.ASCII.GetBytes(_s);
-                        _client.GetStream().Write(_b, 0, _b.Length);
+                        string _request = string.Format("eeread {0} {1} {2}", name, offset, count);
+                        byte[] _requestBytes = System.Text.Encoding.ASCII.GetBytes(_request);
+                        _client.GetStream().Write(_requestBytes, 0, _requestBytes.Length);
                         // Get Response. Will throw exception for timeout
                         byte[] _response = new byte[1024];
                         // A long reply takes more than one read: read on to its closing bytes tag
                         // or the end of the stream.
-                        string _rs = string.Empty;
-                        int _n;
-                        while (!_rs.Contains("</bytes>") && (_n = _client.GetStream().Read(_response, 0, _response.Length)) > 0)
+                        string _reply = string.Empty;
+                        int _count;
+                        while (!_reply.Contains("</bytes>") && (_count = _client.GetStream().Read(_response, 0, _response.Length)) > 0)
                         {
-                            _rs += System.Text.Encoding.ASCII.GetString(_response, 0, _n);
+                            _reply += System.Text.Encoding.ASCII.GetString(_response, 0, _count);
                         }
                         DisposeClient(_client);
                         // The reply must begin with the success tag. The byte values then follow,
                         // wrapped in bytes tags.
-                        if (!_rs.StartsWith("<error> 0 </error>"))
+                        if (!_reply.StartsWith("<error> 0 </error>"))
                         {
                             return Array.Empty<byte>();
                         }
 
-                        _rs = _rs.Replace("<error> 0 </error>", string.Empty);
-                        _rs = _rs.Replace("<bytes>", string.Empty).Replace("</bytes>", string.Empty);
+                        _reply = _reply.Replace("<error> 0 </error>", string.Empty);
+                        _reply = _reply.Replace("<bytes>", string.Empty).Replace("</bytes>", string.Empty);
 
                         // After the tags are removed, the remaining text is split on whitespace
                         // into decimal tokens. For example "<error> 0 </error><bytes>10
                         // 20</bytes>" gives {10, 20}.
-                        string[] _rb = _rs.Split(new char[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (_rb == null || _rb.Length == 0)
+                        string[] _replyTokens = _reply.Split(new char[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (_replyTokens == null || _replyTokens.Length == 0)
                         {
                             return Array.Empty<byte>();
                         }
 
                         // The result length follows the reply, not the requested count, so callers
                         // may get fewer or more bytes than they asked for.
-                        byte[] _result = new byte[_rb.Length];
-                        for (int i = 0; i < _rb.Length; ++i)
+                        byte[] _result = new byte[_replyTokens.Length];
+                        for (int i = 0; i < _replyTokens.Length; ++i)
                         {
                             // A token that is not a number from 0 to 255 throws here. The outer
                             // catch then logs it and returns an empty array.
-                            _result[i] = Convert.ToByte(_rb[i].Trim());
+                            _result[i] = Convert.ToByte(_replyTokens[i].Trim());
                         }
 
                         // parse out bytes
