@@ -19,12 +19,12 @@ namespace AlbeRo.LumenX.LinuxHardware
 		public void SetWriteDuts(int[] ids)
 		{
 			byte bitMask = 0x0;
-			foreach (int d in ids)
+			foreach (int dutId in ids)
 			{
-				if (d < 1 || d > 8)
+				if (dutId < 1 || dutId > 8)
 					throw new InvalidOperationException("Linux Distributer supports duts 1 - 8");
 
-				bitMask |= (byte)(0x1 << (d - 1));
+				bitMask |= (byte)(0x1 << (dutId - 1));
 			}
 
 			_controlReg.WriteBitMask(bitMask, 0, 8);

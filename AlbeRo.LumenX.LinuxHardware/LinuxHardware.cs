@@ -27,7 +27,6 @@ namespace AlbeRo.LumenX.LinuxHardware
 
 		public LinuxHardware(string driverFile)
 		{
-			_mmapPtr = IntPtr.Zero;
 			_driverFile = driverFile;
 			string filename = Path.GetFileName(driverFile);
 			if (string.IsNullOrEmpty(filename))
@@ -35,7 +34,6 @@ namespace AlbeRo.LumenX.LinuxHardware
 				throw new ArgumentException("Invalid drivername", nameof(driverFile));
 			}
 
-			_driverFile = driverFile;
 			// The last character of the file name must be a digit, or int.Parse throws. Ids above
 			// 9 cannot be expressed this way.
 			Id = int.Parse(filename.Substring(filename.Length - 1));
@@ -50,7 +48,7 @@ namespace AlbeRo.LumenX.LinuxHardware
 
 			// A zero-length read is used to ask the driver for its mapping size in bytes. Anything
 			// below 4096 is raised to one page.
-			_memSize = Syscall.read(_fileDescriptor, (IntPtr)0, 0);
+			_memSize = Syscall.read(_fileDescriptor, IntPtr.Zero, 0);
 			if (_memSize < DEFAULT_MEM_SIZE)  //fpgaversion driver doesn't support reading size and returns 0
 			{
 				_memSize = DEFAULT_MEM_SIZE;
