@@ -274,36 +274,36 @@ namespace DalreNix
                     encryptedPayload = VelneVik.EncryptBytes(kdf2Secret, inputBytes);
                 }
 
-                DsxBuilder t = new DsxBuilder();
-                t.AppendTagByteArray(DsxTag.SignaturePublicKey, sourcePublicKeyBytes);
+                DsxBuilder builder = new DsxBuilder();
+                builder.AppendTagByteArray(DsxTag.SignaturePublicKey, sourcePublicKeyBytes);
 
-                t.AppendTagByte(DsxTag.Mode, (byte)dsxMode);
-                t.AppendTagByteArray(DsxTag.DataDecryptPublicKey, dataCryptPublicBytes);
-                t.AppendTagDateTime(DsxTag.Timestamp, DateTime.UtcNow);
+                builder.AppendTagByte(DsxTag.Mode, (byte)dsxMode);
+                builder.AppendTagByteArray(DsxTag.DataDecryptPublicKey, dataCryptPublicBytes);
+                builder.AppendTagDateTime(DsxTag.Timestamp, DateTime.UtcNow);
 
-                t.AppendTagString(DsxTag.EncryptionOid, NistObjectIdentifiers.IdAes256Cbc.ToString());
-                t.AppendTagString(DsxTag.SignatureOid, BsiObjectIdentifiers.ecdsa_plain_SHA256.ToString());
-                t.AppendTagString(DsxTag.DataHashOid, NistObjectIdentifiers.IdSha256.ToString());
+                builder.AppendTagString(DsxTag.EncryptionOid, NistObjectIdentifiers.IdAes256Cbc.ToString());
+                builder.AppendTagString(DsxTag.SignatureOid, BsiObjectIdentifiers.ecdsa_plain_SHA256.ToString());
+                builder.AppendTagString(DsxTag.DataHashOid, NistObjectIdentifiers.IdSha256.ToString());
 
                 // literals
                 string algoName = "My First Bellevue Algo";
                 byte[] algorithmGuid = Guid.NewGuid().ToByteArray();
 
-                t.AppendTagString(DsxTag.AlgoName, algoName);
-                t.AppendTagByteArray(DsxTag.AlgoGuid, algorithmGuid);
-                t.AppendTagString(DsxTag.FieldName, fieldName);
+                builder.AppendTagString(DsxTag.AlgoName, algoName);
+                builder.AppendTagByteArray(DsxTag.AlgoGuid, algorithmGuid);
+                builder.AppendTagString(DsxTag.FieldName, fieldName);
 
                 byte[] fieldGuid = Guid.NewGuid().ToByteArray();
-                t.AppendTagByteArray(DsxTag.FieldGuid, fieldGuid);
+                builder.AppendTagByteArray(DsxTag.FieldGuid, fieldGuid);
 
                 if (verificationUidEncrypted != null)
-                    t.AppendTagByteArray(DsxTag.VerificationGuid, verificationUidEncrypted);
+                    builder.AppendTagByteArray(DsxTag.VerificationGuid, verificationUidEncrypted);
 
                 if (encryptedPayload != null)
                 {
-                    t.AppendTagByteArray(DsxTag.DataLength, VelneVik.Asn1Length(inputBytes.Length));
-                    t.AppendTagByteArray(DsxTag.Data, encryptedPayload);
-                    t.AppendTagByteArray(DsxTag.DataHash, (new SHA256Managed()).ComputeHash(encryptedPayload));
+                    builder.AppendTagByteArray(DsxTag.DataLength, VelneVik.Asn1Length(inputBytes.Length));
+                    builder.AppendTagByteArray(DsxTag.Data, encryptedPayload);
+                    builder.AppendTagByteArray(DsxTag.DataHash, (new SHA256Managed()).ComputeHash(encryptedPayload));
                 }
 
 
@@ -311,46 +311,46 @@ namespace DalreNix
                 {
                     // do not use the PFX_PASSWORD because the pfx passphrase cannot be importated unless you know ahead of time that is it use
 
-                    t.AppendTagByteArray(DsxTag.SourceCollection, PublicOnly(sourceCertificate2Collection).Export(X509ContentType.Pfx, ""));
+                    builder.AppendTagByteArray(DsxTag.SourceCollection, PublicOnly(sourceCertificate2Collection).Export(X509ContentType.Pfx, ""));
                 }
 
                 if (sourceCertificate2 != null)
                 {
-                    t.AppendTagByteArray(DsxTag.SourceCert, sourceCertificate2.Export(X509ContentType.Cert));
+                    builder.AppendTagByteArray(DsxTag.SourceCert, sourceCertificate2.Export(X509ContentType.Cert));
                 }
 
                 if (targetPublicKeyBytes != null)
                 {
-                    t.AppendTagByteArray(DsxTag.TargetPublicKey, targetPublicKeyBytes);
+                    builder.AppendTagByteArray(DsxTag.TargetPublicKey, targetPublicKeyBytes);
                 }
 
 
                 if (targetCertificate2Collection != null)
                 {
                     // do not use the PFX_PASSWORD because the pfx passphrase cannot be importated unless you know ahead of time that is it use
-                    t.AppendTagByteArray(DsxTag.TargetCollection, PublicOnly(targetCertificate2Collection).Export(X509ContentType.Pfx, ""));
+                    builder.AppendTagByteArray(DsxTag.TargetCollection, PublicOnly(targetCertificate2Collection).Export(X509ContentType.Pfx, ""));
                 }
 
                 if (targetCertificate2 != null)
                 {
-                    t.AppendTagByteArray(DsxTag.TargetCert, targetCertificate2.Export(X509ContentType.Cert));
+                    builder.AppendTagByteArray(DsxTag.TargetCert, targetCertificate2.Export(X509ContentType.Cert));
                 }
 
 
                 if (tpmCertBytes != null)
                 {
-                    t.AppendTagByteArray(DsxTag.TpmCert, tpmCertBytes);
+                    builder.AppendTagByteArray(DsxTag.TpmCert, tpmCertBytes);
                 }
 
 
                 if (groupCert != null)
                 {
-                    t.AppendTagByteArray(DsxTag.GroupCert, groupCert);
+                    builder.AppendTagByteArray(DsxTag.GroupCert, groupCert);
                 }
 
                 if (groupPublicKey != null)
                 {
-                    t.AppendTagByteArray(DsxTag.GroupPublicKey, groupPublicKey);
+                    builder.AppendTagByteArray(DsxTag.GroupPublicKey, groupPublicKey);
                 }
 
 
@@ -358,17 +358,17 @@ namespace DalreNix
 
 
 
-                t.AppendTagDateTime(DsxTag.StartTimestamp, DateTime.UtcNow);
-                t.AppendTagDateTime(DsxTag.EndTimestamp, DateTime.UtcNow.AddYears(1));
+                builder.AppendTagDateTime(DsxTag.StartTimestamp, DateTime.UtcNow);
+                builder.AppendTagDateTime(DsxTag.EndTimestamp, DateTime.UtcNow.AddYears(1));
 
 
 
 
 
 
-                t.Append(t.ApplyDsxTag(DsxTag.FileSignature));
+                builder.Append(builder.ApplyDsxTag(DsxTag.FileSignature));
 
-                byte[] inFileBytes = t.ToArray();
+                byte[] inFileBytes = builder.ToArray();
 
 
                 DsxBuilder outfileBuilder = new DsxBuilder();
@@ -388,16 +388,16 @@ namespace DalreNix
                 outfileBuilder.Append(outfileBuilder.ApplyDsxTag(DsxTag.DerSignature));
 
 
-                byte[] privateInFileBytes = outfileBuilder.ToArray();
+                byte[] unsignedFileBytes = outfileBuilder.ToArray();
 
                
                 
 
 
-                byte[] sig = VelneVik.Asn1Length(privateInFileBytes.Length);
-                if (sig.Length > DsxObject.MaxEncodedDerOffsetSize)
+                byte[] encodedSignatureOffset = VelneVik.Asn1Length(unsignedFileBytes.Length);
+                if (encodedSignatureOffset.Length > DsxObject.MaxEncodedDerOffsetSize)
                 {
-                    throw new Exception(String.Format("OverflowedDerSignatureOffsetSpace: length of asn1DerSignatureOffset exceeds space allocated in placeholder:'{0}' > {1}", sig.Length, DsxObject.MaxEncodedDerOffsetSize));
+                    throw new Exception(String.Format("OverflowedDerSignatureOffsetSpace: length of asn1DerSignatureOffset exceeds space allocated in placeholder:'{0}' > {1}", encodedSignatureOffset.Length, DsxObject.MaxEncodedDerOffsetSize));
                 }
 
 
@@ -406,13 +406,13 @@ namespace DalreNix
 
               
 
-                Array.Copy(sig,
+                Array.Copy(encodedSignatureOffset,
                             0,
-                            privateInFileBytes,
+                            unsignedFileBytes,
                             signatureOffsetOffset,
-                            sig.Length);
+                            encodedSignatureOffset.Length);
 
-                if (!SignAndVerify(sourcePublicKeyBytes, sourcePrivateKeyBytes, privateInFileBytes, out outBytes))
+                if (!SignAndVerify(sourcePublicKeyBytes, sourcePrivateKeyBytes, unsignedFileBytes, out outBytes))
                 {
                     throw new Exception("BadSignatureCreatedOnNewDsxFile: Ephemeral key-pair is not a key-pair!.");
 
@@ -503,7 +503,7 @@ namespace DalreNix
 
 
                 int index = 0;
-                int temp = 0;
+                int valueIndex = 0;
                 int size = 0;
                 bool addFileSize = false;
 
@@ -511,12 +511,12 @@ namespace DalreNix
                 {
                     if (addFileSize)
                     {
-                        index = temp;
+                        index = valueIndex;
                         addFileSize = false;
                     }
                     else
                     {
-                        index = temp + size;
+                        index = valueIndex + size;
                     }
 
 
@@ -529,7 +529,7 @@ namespace DalreNix
 
                     DsxTag dsxCode;
 
-                    if (!GetDsxTlv(inputBytes, index, out dsxCode, out temp, out size))
+                    if (!GetDsxTlv(inputBytes, index, out dsxCode, out valueIndex, out size))
                     {
                         throw new Exception(String.Format("ErrorParsingDsxTlv: DSX error at index 0x{0:X}", index));
                     }
@@ -540,7 +540,7 @@ namespace DalreNix
                     {
                         case DsxTag.Version:
                             dsxObject.Version = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.Version, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.Version, 0, size);
                             if (!Arrays.AreEqual(DsxObject.DsxVersion, dsxObject.Version))
                             {
                                 HpaLogger.Warn("DSX Version mis-match! Current DSX version: " + GetVersionString(DsxObject.DsxVersion));
@@ -554,7 +554,7 @@ namespace DalreNix
 
                         case DsxTag.SignatureOffset:
                             dsxObject.SignatureOffsetBytes = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.SignatureOffsetBytes, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.SignatureOffsetBytes, 0, size);
                            
 
 
@@ -570,7 +570,7 @@ namespace DalreNix
 
                         case DsxTag.SignaturePublicKey:
                             dsxObject.SignaturePublicKey = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.SignaturePublicKey, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.SignaturePublicKey, 0, size);
 
 
                             if (!VelneVik.VerifySignature(dsxObject.SignaturePublicKey, dsxObject.FileSignature, inputBytes.Take(inputBytes.Length - dsxObject.FileSignature.Length).ToArray()))
@@ -582,7 +582,7 @@ namespace DalreNix
 
                         case DsxTag.DataDecryptPublicKey:
                             dsxObject.DataDecryptPublicKey = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.DataDecryptPublicKey, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.DataDecryptPublicKey, 0, size);
                             break;
 
                         case DsxTag.File:
@@ -592,59 +592,59 @@ namespace DalreNix
 
                         case DsxTag.DataLength:
                             dsxObject.DataLength = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.DataLength, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.DataLength, 0, size);
                             break;
 
 
                         case DsxTag.Mode:
-                            dsxObject.Mode = (DsxMode)inputBytes[temp];
+                            dsxObject.Mode = (DsxMode)inputBytes[valueIndex];
 
 
                             break;
 
                         case DsxTag.EndTimestamp:
                             dsxObject.EndTimestamp = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.EndTimestamp, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.EndTimestamp, 0, size);
                             break;
 
 
                         case DsxTag.StartTimestamp:
                             dsxObject.StartTimestamp = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.StartTimestamp, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.StartTimestamp, 0, size);
                             break;
 
                         case DsxTag.Timestamp:
                             dsxObject.Timestamp = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.Timestamp, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.Timestamp, 0, size);
                             break;
 
 
                         case DsxTag.TargetPublicKey:
                             dsxObject.TargetPublicKey = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.TargetPublicKey, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.TargetPublicKey, 0, size);
                             break;
 
 
                         case DsxTag.AlgoGuid:
                             dsxObject.AlgoGuid = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.AlgoGuid, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.AlgoGuid, 0, size);
                             break;
 
                         case DsxTag.AlgoName:
                             dsxObject.AlgoName = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.AlgoName, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.AlgoName, 0, size);
                             break;
 
                         case DsxTag.FieldName:
                             dsxObject.FieldName = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.FieldName, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.FieldName, 0, size);
                             break;
 
 
 
                         case DsxTag.FieldGuid:
                             dsxObject.FieldGuid = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.FieldGuid, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.FieldGuid, 0, size);
                             break;
 
 
@@ -660,54 +660,54 @@ namespace DalreNix
 
                         case DsxTag.VerificationGuid:
                             dsxObject.VerificationGuid = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.VerificationGuid, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.VerificationGuid, 0, size);
                             break;
 
                         case DsxTag.Data:
                             dsxObject.Data = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.Data, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.Data, 0, size);
                             break;
 
 
                         case DsxTag.DataHash:
                             dsxObject.DataHash = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.DataHash, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.DataHash, 0, size);
                             break;
 
                         case DsxTag.EncryptionOid:
                             dsxObject.EncryptOid = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.EncryptOid, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.EncryptOid, 0, size);
                             break;
 
                         case DsxTag.SignatureOid:
                             dsxObject.SignatureOid = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.SignatureOid, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.SignatureOid, 0, size);
                             break;
 
                         case DsxTag.DataHashOid:
                             dsxObject.DataHashOid = new byte[size];
-                            Array.Copy(inputBytes, temp, dsxObject.DataHashOid, 0, size);
+                            Array.Copy(inputBytes, valueIndex, dsxObject.DataHashOid, 0, size);
                             break;
 
 
 
                         case DsxTag.SourceCollection:
                             byte[] sourceCollectionBytes = new byte[size];
-                            Array.Copy(inputBytes, temp, sourceCollectionBytes, 0, size);
+                            Array.Copy(inputBytes, valueIndex, sourceCollectionBytes, 0, size);
                             dsxObject.SourceCertificate2Collection = new X509Certificate2Collection();
                             dsxObject.SourceCertificate2Collection.Import(sourceCollectionBytes);
                             break;
 
                         case DsxTag.SourceCert:
                             byte[] sourceCertBytes = new byte[size];
-                            Array.Copy(inputBytes, temp, sourceCertBytes, 0, size);
+                            Array.Copy(inputBytes, valueIndex, sourceCertBytes, 0, size);
                             dsxObject.SourceCertificate2 = new X509Certificate2(sourceCertBytes);
                             break;
 
 
                         case DsxTag.TargetCollection:
                             byte[] targetCollectionBytes = new byte[size];
-                            Array.Copy(inputBytes, temp, targetCollectionBytes, 0, size);
+                            Array.Copy(inputBytes, valueIndex, targetCollectionBytes, 0, size);
                             dsxObject.TargetCertificate2Collection = new X509Certificate2Collection();
                             dsxObject.TargetCertificate2Collection.Import(targetCollectionBytes);
                             break;
@@ -715,7 +715,7 @@ namespace DalreNix
 
                         case DsxTag.TargetCert:
                             byte[] targetCertBytes = new byte[size];
-                            Array.Copy(inputBytes, temp, targetCertBytes, 0, size);
+                            Array.Copy(inputBytes, valueIndex, targetCertBytes, 0, size);
                             dsxObject.TargetCertificate2 = new X509Certificate2(targetCertBytes);
                             break;
 
@@ -725,17 +725,17 @@ namespace DalreNix
 
                         case DsxTag.TpmCert:
                             byte[] tpmCertBytes = new byte[size];
-                            Array.Copy(inputBytes, temp, tpmCertBytes, 0, size);
+                            Array.Copy(inputBytes, valueIndex, tpmCertBytes, 0, size);
                             dsxObject.TpmCertificate2 = new X509Certificate2(tpmCertBytes);
                             break;
                         case DsxTag.GroupCert:
                             byte[] groupCertBytes = new byte[size];
-                            Array.Copy(inputBytes, temp, groupCertBytes, 0, size);
+                            Array.Copy(inputBytes, valueIndex, groupCertBytes, 0, size);
                             dsxObject.GroupCert = new X509Certificate2(groupCertBytes);
                             break;
                         case DsxTag.GroupPublicKey:
                             byte[] groupPublicBytes = new byte[size];
-                            Array.Copy(inputBytes, temp, groupPublicBytes, 0, size);
+                            Array.Copy(inputBytes, valueIndex, groupPublicBytes, 0, size);
                             dsxObject.GroupPublicKey = groupPublicBytes;
                             break;
 

@@ -305,12 +305,12 @@ namespace DalreNix {
                     yDerBytes[i + 1] = yBytes[i];
                 }
 
-                BigInteger bi1 = new BigInteger(xDerBytes);
-                BigInteger bi2 = new BigInteger(yDerBytes);
+                BigInteger xCoordinate = new BigInteger(xDerBytes);
+                BigInteger yCoordinate = new BigInteger(yDerBytes);
 
                 // A coordinate pair that is not on the curve can make point creation or
                 // verification fail, and the exception is rethrown after logging.
-                ECPoint ecPoint = ecKeyGenerationParameters.DomainParameters.Curve.CreatePoint(bi1, bi2);
+                ECPoint ecPoint = ecKeyGenerationParameters.DomainParameters.Curve.CreatePoint(xCoordinate, yCoordinate);
 
                 AsymmetricKeyParameter publicKeyAsyKeyParam = new ECPublicKeyParameters("ECDSA", ecPoint, ecKeyGenerationParameters.PublicKeyParamSet);
 
@@ -360,10 +360,10 @@ namespace DalreNix {
                     yDerBytes[i + 1] = yBytes[i];
                 }
 
-                BigInteger bi1 = new BigInteger(xDerBytes);
-                BigInteger bi2 = new BigInteger(yDerBytes);
+                BigInteger xCoordinate = new BigInteger(xDerBytes);
+                BigInteger yCoordinate = new BigInteger(yDerBytes);
 
-                ECPoint ecPoint = ecKeyGenerationParameters.DomainParameters.Curve.CreatePoint(bi1, bi2);
+                ECPoint ecPoint = ecKeyGenerationParameters.DomainParameters.Curve.CreatePoint(xCoordinate, yCoordinate);
 
                 AsymmetricKeyParameter publicKeyAsyKeyParam = new ECPublicKeyParameters("ECDSA", ecPoint, ecKeyGenerationParameters.PublicKeyParamSet);
 
@@ -588,23 +588,23 @@ namespace DalreNix {
                 TbsCertificateStructure newTbsCert = TbsCertificateStructure.GetInstance(testObj);
 
                 switch (VelneVik.ParseSignatureAlgo(signatureAlgo)) {
-                    case "1.2.840.113549.1.1.5":
+                    case VelneVik.SHA1_RSA:
                         newAlgoIdentifier = new AlgorithmIdentifier(PkcsObjectIdentifiers.Sha1WithRsaEncryption, newTbsCert.Signature.Parameters);
                         newSignature = signatureBytes;
                         break;
-                    case "1.2.840.113549.1.1.11":
+                    case VelneVik.SHA256_RSA:
                         newAlgoIdentifier = new AlgorithmIdentifier(PkcsObjectIdentifiers.Sha256WithRsaEncryption, newTbsCert.Signature.Parameters);
                         newSignature = signatureBytes;
                         break;
-                    case "1.2.840.10045.4.3.2":
+                    case VelneVik.SHA256_ECDSA:
                         newAlgoIdentifier = new AlgorithmIdentifier(X9ObjectIdentifiers.ECDsaWithSha256);
                         newSignature = BCHelper.GetAsnSignature(signatureBytes, 32);
                         break;
-                    case "1.2.840.10045.4.3.3":
+                    case VelneVik.SHA384_ECDSA:
                         newAlgoIdentifier = new AlgorithmIdentifier(X9ObjectIdentifiers.ECDsaWithSha384);
                         newSignature = BCHelper.GetAsnSignature(signatureBytes, 48);
                         break;
-                    case "1.2.840.10045.4.3.4":
+                    case VelneVik.SHA512_ECDSA:
                         newAlgoIdentifier = new AlgorithmIdentifier(X9ObjectIdentifiers.ECDsaWithSha512);
                         // A P-521 component is 66 bytes.
                         newSignature = BCHelper.GetAsnSignature(signatureBytes, 66);
@@ -770,49 +770,49 @@ namespace DalreNix {
             // check if certificate has expired - this can only be true at this point if the WiSun end date was a real one
             bool validNow = certificate.IsValidNow;
             RsaDigestSigner rsaSigner = null;
-            DerObjectIdentifier dOid = null;
+            DerObjectIdentifier curveOid = null;
 
             // switch on the signature OID as this dictates what to do
             switch (signatureAlgorithm) {
-                case "1.2.840.113549.1.1.5":
+                case VelneVik.SHA1_RSA:
                     rsaSigner = new RsaDigestSigner(new Sha1Digest());
                     break;
-                case "1.2.840.113549.1.1.11":
+                case VelneVik.SHA256_RSA:
                     rsaSigner = new RsaDigestSigner(new Sha256Digest());
                     break;
-                case "1.2.840.113549.1.1.12":
+                case VelneVik.SHA384_RSA:
                     rsaSigner = new RsaDigestSigner(new Sha384Digest());
                     break;
-                case "1.2.840.113549.1.1.13":
+                case VelneVik.SHA512_RSA:
                     rsaSigner = new RsaDigestSigner(new Sha512Digest());
                     break;
-                case "1.2.840.113549.1.1.14":
+                case VelneVik.SHA224_RSA:
                     rsaSigner = new RsaDigestSigner(new Sha224Digest());
                     break;
-                case "1.2.840.10045.4.1":
+                case VelneVik.SHA1_ECDSA:
                     // SHA-1 names no curve: the key is read on P-256, the curve these helpers make
-                    dOid = SecObjectIdentifiers.SecP256r1;
+                    curveOid = SecObjectIdentifiers.SecP256r1;
                     break;
-                case "1.2.840.10045.4.3.1":
+                case VelneVik.SHA224_ECDSA:
                     // For ECDSA the signature OID is mapped to a curve used to parse the key, as
                     // set out in these cases.
-                    dOid = SecObjectIdentifiers.SecP224r1;
+                    curveOid = SecObjectIdentifiers.SecP224r1;
                     break;
-                case "1.2.840.10045.4.3.2":
-                    dOid = SecObjectIdentifiers.SecP256r1;
+                case VelneVik.SHA256_ECDSA:
+                    curveOid = SecObjectIdentifiers.SecP256r1;
                     break;
-                case "1.2.840.10045.4.3.3":
-                    dOid = SecObjectIdentifiers.SecP384r1;
+                case VelneVik.SHA384_ECDSA:
+                    curveOid = SecObjectIdentifiers.SecP384r1;
                     break;
-                case "1.2.840.10045.4.3.4":
-                    dOid = SecObjectIdentifiers.SecP521r1;
+                case VelneVik.SHA512_ECDSA:
+                    curveOid = SecObjectIdentifiers.SecP521r1;
                     break;
                 default:
                     throw new Exception("Signature OID '" + signatureAlgorithm + "' is not implemented");
             }
 
-            if (dOid != null) {
-                var publicKeyParam = VelneVik.GetEcPublicKeyParameters(publicKeyForVerification, dOid, "ECDH");
+            if (curveOid != null) {
+                var publicKeyParam = VelneVik.GetEcPublicKeyParameters(publicKeyForVerification, curveOid, "ECDH");
                 certificate.Verify(publicKeyParam);
             }
             else {
@@ -820,9 +820,9 @@ namespace DalreNix {
                 // its decimal text form.
                 Asn1Sequence seq = (Asn1Sequence)Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(publicKeyForVerification);
 
-                var mod2 = new BigInteger(seq[0].ToString());
-                var exp2 = new BigInteger(seq[1].ToString());
-                RsaKeyParameters pub = new RsaKeyParameters(false, mod2, exp2);
+                var modulus = new BigInteger(seq[0].ToString());
+                var exponent = new BigInteger(seq[1].ToString());
+                RsaKeyParameters pub = new RsaKeyParameters(false, modulus, exponent);
 
                 rsaSigner.Init(false, pub);
                 byte[] tbs = certificate.GetTbsCertificate();

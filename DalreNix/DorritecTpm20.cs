@@ -35,7 +35,7 @@ namespace DalreNix
 
                 srkPublic = (byte[])tpm2.ReadPublic (new TpmHandle (Ht.Persistent, 1), out srkName, out srkQualifiedName);
                 HpaLogger.Debug (string.Format ("SRK public area: (Length {0}", srkPublic.Length));
-                HpaLogger.DumpBytes (HpaLogger.ErrorLevel.Debug, srkPublic, (int)-1);
+                HpaLogger.DumpBytes (HpaLogger.ErrorLevel.Debug, srkPublic, -1);
                 // Bytes 4 to 7 of the marshalled public area are the object attributes. They
                 // follow the 2-byte type and the 2-byte name algorithm.
                 HpaLogger.Debug (string.Format ("SRK attributes: 0x{0:x2}{1:x2}{2:x2}{3:x2}", srkPublic [4], srkPublic [5], srkPublic [6], srkPublic [7]));
@@ -681,9 +681,9 @@ namespace DalreNix
             {
                 HpaLogger.Debug(string.Format("TraceCallback: Ordinal: {0} (0x{1:x4})", cmd, (uint)cmd));
                 HpaLogger.Debug("  inBuf:");
-                HpaLogger.DumpBytes(HpaLogger.ErrorLevel.Debug, inBuf, (int)-1);
+                HpaLogger.DumpBytes(HpaLogger.ErrorLevel.Debug, inBuf, -1);
                 HpaLogger.Debug("  outBuf:");
-                HpaLogger.DumpBytes(HpaLogger.ErrorLevel.Debug, outBuf, (int)-1);
+                HpaLogger.DumpBytes(HpaLogger.ErrorLevel.Debug, outBuf, -1);
             }
         }
         /// <summary>
