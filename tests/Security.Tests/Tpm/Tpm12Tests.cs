@@ -8,8 +8,9 @@ using Xunit;
 namespace Security.Tests.Tpm
 {
     /// <summary>
-    /// TPM 1.2 jobs. TpmHelper keeps the TPM version it found for the whole process, so these run
-    /// in a test run of their own with TBS_TPM_PORT on the TPM 1.2 stand-in (tests/run.sh).
+    /// TPM 1.2 operations. TpmHelper keeps the TPM version it found for the whole process, so
+    /// these run in a test run of their own with TBS_TPM_PORT on the TPM 1.2 stand-in
+    /// (tests/run.sh).
     /// </summary>
     [Trait("Tpm", "1.2")]
     public class Tpm12Tests

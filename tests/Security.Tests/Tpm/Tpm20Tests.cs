@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Security.Tests.Tpm
 {
-    /// <summary>TPM 2.0 jobs, on the TPM 2.0 stand-in (TBS_TPM_PORT unset: port 2321).</summary>
+    /// <summary>TPM 2.0 operations, on the TPM 2.0 stand-in (TBS_TPM_PORT unset: port 2321).</summary>
     public class Tpm20Tests
     {
         private static readonly byte[] Uuid = { 0xDE, 0xAD, 0xBE, 0xEF, 1, 2, 3, 4 };

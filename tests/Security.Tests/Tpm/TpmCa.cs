@@ -14,7 +14,7 @@ using Org.BouncyCastle.X509.Extension;
 namespace Security.Tests.Tpm
 {
     /// <summary>
-    /// The certificate authority (DESIGN item 7): issues a certificate for a CSR, copying the CSR's
+    /// A certificate authority for the tests: issues a certificate for a CSR, copying the CSR's
     /// extension request into it, signed by a test CA key.
     /// </summary>
     internal static class TpmCa
