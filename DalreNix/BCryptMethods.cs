@@ -82,12 +82,12 @@ namespace DalreNix
             prime1 = null;
             prime2 = null;
 
-            int x = 0;
+            int offset = 0;
 
             if (keyBlob.Length >= 4)
             {
-                magic = System.BitConverter.ToUInt32(keyBlob, x);
-                x += 4;
+                magic = System.BitConverter.ToUInt32(keyBlob, offset);
+                offset += 4;
             }
 
             // The header-size check only covers the fixed fields. Lengths that run past the end of
@@ -98,28 +98,28 @@ namespace DalreNix
                     magic == RsaPrivateMagic ||
                     magic == RsaFullPrivateMagic)
                 {
-                    keyBits = System.BitConverter.ToUInt32(keyBlob, x);
-                    x += 4;
+                    keyBits = System.BitConverter.ToUInt32(keyBlob, offset);
+                    offset += 4;
 
-                    uint cbPublicExp = System.BitConverter.ToUInt32(keyBlob, x);
-                    x += 4;
+                    uint cbPublicExp = System.BitConverter.ToUInt32(keyBlob, offset);
+                    offset += 4;
 
-                    uint cbModulus = System.BitConverter.ToUInt32(keyBlob, x);
-                    x += 4;
+                    uint cbModulus = System.BitConverter.ToUInt32(keyBlob, offset);
+                    offset += 4;
 
-                    uint cbPrime1 = System.BitConverter.ToUInt32(keyBlob, x);
-                    x += 4;
+                    uint cbPrime1 = System.BitConverter.ToUInt32(keyBlob, offset);
+                    offset += 4;
 
-                    uint cbPrime2 = System.BitConverter.ToUInt32(keyBlob, x);
-                    x += 4;
+                    uint cbPrime2 = System.BitConverter.ToUInt32(keyBlob, offset);
+                    offset += 4;
 
                     exponent = new byte[cbPublicExp];
-                    Array.Copy(keyBlob, x, exponent, 0, cbPublicExp);
-                    x += (int)cbPublicExp;
+                    Array.Copy(keyBlob, offset, exponent, 0, cbPublicExp);
+                    offset += (int)cbPublicExp;
 
                     modulus = new byte[cbModulus];
-                    Array.Copy(keyBlob, x, modulus, 0, cbModulus);
-                    x += (int)cbModulus;
+                    Array.Copy(keyBlob, offset, modulus, 0, cbModulus);
+                    offset += (int)cbModulus;
 
                     // A public blob stops after the modulus, so the primes stay null. Only the
                     // private and full-private forms carry them.
@@ -127,12 +127,12 @@ namespace DalreNix
                         magic == RsaFullPrivateMagic)
                     {
                         prime1 = new byte[cbPrime1];
-                        Array.Copy(keyBlob, x, prime1, 0, cbPrime1);
-                        x += (int)cbPrime1;
+                        Array.Copy(keyBlob, offset, prime1, 0, cbPrime1);
+                        offset += (int)cbPrime1;
 
                         prime2 = new byte[cbPrime2];
-                        Array.Copy(keyBlob, x, prime2, 0, cbPrime2);
-                        x += (int)cbPrime2;
+                        Array.Copy(keyBlob, offset, prime2, 0, cbPrime2);
+                        offset += (int)cbPrime2;
                     }
                 }
             }

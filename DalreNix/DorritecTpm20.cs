@@ -752,12 +752,12 @@ namespace DalreNix
                
                 // Copy it to the output buffer
                 sealedObject = new byte[tpm20DataBlob.GetTpm2BRepresentation().Length + ((Tpm2bDigestKeyedhash) templ.unique).GetTpm2BRepresentation().Length];
-                int x = 0;
-                Array.Copy (tpm20DataBlob.GetTpm2BRepresentation (), 0, sealedObject, x, tpm20DataBlob.GetTpm2BRepresentation ().Length);
-                x += tpm20DataBlob.GetTpm2BRepresentation ().Length;
+                int offset = 0;
+                Array.Copy (tpm20DataBlob.GetTpm2BRepresentation (), 0, sealedObject, offset, tpm20DataBlob.GetTpm2BRepresentation ().Length);
+                offset += tpm20DataBlob.GetTpm2BRepresentation ().Length;
 
-                Array.Copy (((Tpm2bDigestKeyedhash) templ.unique).GetTpm2BRepresentation (), 0, sealedObject, x, ((Tpm2bDigestKeyedhash) templ.unique).GetTpm2BRepresentation ().Length);
-                x += ((Tpm2bDigestKeyedhash)templ.unique).GetTpm2BRepresentation().Length;
+                Array.Copy (((Tpm2bDigestKeyedhash) templ.unique).GetTpm2BRepresentation (), 0, sealedObject, offset, ((Tpm2bDigestKeyedhash) templ.unique).GetTpm2BRepresentation ().Length);
+                offset += ((Tpm2bDigestKeyedhash)templ.unique).GetTpm2BRepresentation().Length;
             }
             catch (Exception e)
             {
@@ -796,31 +796,31 @@ namespace DalreNix
                 }
 
                 // Extract the tpmPrivate blob
-                int x = 0;
-                int tpmPrivateLen = ((sealedObject[x+0] << 8) | (sealedObject[x+1]));
-                x += 2;
+                int offset = 0;
+                int tpmPrivateLen = ((sealedObject[offset+0] << 8) | (sealedObject[offset+1]));
+                offset += 2;
                 byte[] tpmPrivateBlob = new byte[tpmPrivateLen];
                 // The extra 2 bytes make sure the public length field can be read before it is
                 // indexed.
-                if (sealedObject.Length < x+tpmPrivateLen+2)
+                if (sealedObject.Length < offset+tpmPrivateLen+2)
                 {
                     throw new System.Exception("Input data format invalid.");
                 }
 
-                Array.Copy(sealedObject, x, tpmPrivateBlob, 0, tpmPrivateLen);
-                x += tpmPrivateLen;
+                Array.Copy(sealedObject, offset, tpmPrivateBlob, 0, tpmPrivateLen);
+                offset += tpmPrivateLen;
 
                 // Extract the tpmPublic blob
-                int tpmPublicLen = ((sealedObject[x+0] << 8) | (sealedObject[x+1]));
-                x += 2;
+                int tpmPublicLen = ((sealedObject[offset+0] << 8) | (sealedObject[offset+1]));
+                offset += 2;
 
                 byte[] tpmPublicBlob = new byte[tpmPublicLen];
-                if (sealedObject.Length < x+tpmPublicLen)
+                if (sealedObject.Length < offset+tpmPublicLen)
                 {
                     throw new System.Exception("Input data format invalid.");
                 }
-                Array.Copy(sealedObject, x, tpmPublicBlob, 0, tpmPublicLen);
-                x += tpmPublicLen;
+                Array.Copy(sealedObject, offset, tpmPublicBlob, 0, tpmPublicLen);
+                offset += tpmPublicLen;
 
                 ObjectAttr objectAttributes = (ObjectAttr.FixedTPM |
                                                  ObjectAttr.FixedParent | ObjectAttr.UserWithAuth);
