@@ -96,7 +96,7 @@ namespace AlbeRo.LumenX.Fpga
         private const int DUT_SHIFTCHAIN_SELECT_GROUP_OFFSET = 72;
 
 
-        private const int DUT_SHIFTCHAIN__GLOBAL_ENABLE = 80;
+        private const int DUT_SHIFTCHAIN_GLOBAL_ENABLE = 80;
 
 
         private const int DUT_CAL_GLOBAL_ENABLE = 81;
@@ -154,11 +154,11 @@ namespace AlbeRo.LumenX.Fpga
             for (int i = DUT_VPP_ENABLE_GROUP_OFFSET; i < DUT_ADP_PWR_ENABLE_GROUP_OFFSET; i++)
                 WriteShiftChain(i, true);
 
-            for (int i = DUT_ADP_PWR_ENABLE_GROUP_OFFSET; i < DUT_SHIFTCHAIN__GLOBAL_ENABLE; i++)
+            for (int i = DUT_ADP_PWR_ENABLE_GROUP_OFFSET; i < DUT_SHIFTCHAIN_GLOBAL_ENABLE; i++)
                 WriteShiftChain(i, false);
             
 
-            WriteShiftChain(DUT_SHIFTCHAIN__GLOBAL_ENABLE, true);
+            WriteShiftChain(DUT_SHIFTCHAIN_GLOBAL_ENABLE, true);
             WriteShiftChain(DUT_CAL_GLOBAL_ENABLE, true);
             
 
@@ -243,7 +243,7 @@ namespace AlbeRo.LumenX.Fpga
         /// </summary>
         public void SelectDutShiftChain(int DutNum)
         {
-            WriteShiftChain(DUT_SHIFTCHAIN__GLOBAL_ENABLE, true);
+            WriteShiftChain(DUT_SHIFTCHAIN_GLOBAL_ENABLE, true);
             WriteShiftChain(DUT_SHIFTCHAIN_SELECT_GROUP_OFFSET + getDutOffset(DutNum), true);
         }
 
